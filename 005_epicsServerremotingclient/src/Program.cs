@@ -21,7 +21,7 @@ namespace epicsServer_remoting_client
 	    // Registration above must come first: with the client type registered, this new creates a
 	    // proxy to the server object, not a local instance.
 	    epics_server_remoting_class.EpicsServer_Remoting RO = new epics_server_remoting_class.EpicsServer_Remoting();
-	    epics_server_remoting_class.Record_prop recPar = new epics_server_remoting_class.Record_prop();
+	    LanviTix.Record_prop recPar = new LanviTix.Record_prop();
 
 	    Console.WriteLine("pv neam:");
             string pv_name =  Console.ReadLine();
@@ -38,7 +38,7 @@ namespace epicsServer_remoting_client
                 // Fills the array with 5 through 9.
                 fiksni[i] = (short)(i + 5);
             }
-            RO.setRecordArray<short>(pv_name, fiksni, 0, 4);
+            RO.setRecordArray<short>(pv_name, fiksni, 0, 0, 5);
 
 	    Console.WriteLine("server_run");
             string str_cont;

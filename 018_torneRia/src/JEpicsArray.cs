@@ -1,5 +1,5 @@
 using LanviTix;
-using garlaza_remoting_class;
+using epics_server_remoting_class;
 using string_short;
 
 

@@ -1,4 +1,4 @@
-using garlaza_remoting_class;
+using epics_server_remoting_class;
 using LanviTix;
 
 namespace torneRia

@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using garlaza_remoting_class;
+using epics_server_remoting_class;
 using LanviTix;
 using System.Threading;
 using System.Collections;

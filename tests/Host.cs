@@ -1,0 +1,50 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>Starts the record host (023) as a process, as a user would, for the whole run.</summary>
+    public class HostFixture : IDisposable
+    {
+        private readonly Process host;
+
+        public HostFixture()
+        {
+            host = Programs.Start("epicsServerremotingserver.exe");
+            string line = host.StandardOutput.ReadLine();
+            Assert.Contains("EpicsServer_Remoting runs", line);
+        }
+
+        public void Dispose()
+        {
+            try { host.Kill(); } catch { }
+        }
+    }
+
+    [CollectionDefinition("host")]
+    public class HostCollection : ICollectionFixture<HostFixture>
+    {
+    }
+
+    public static class Programs
+    {
+        public static string Dir
+        {
+            get { return AppDomain.CurrentDomain.BaseDirectory; }
+        }
+
+        /// <summary>Runs one of the programs copied beside the tests under mono, its console redirected.</summary>
+        public static Process Start(string exe, string workDir = null)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(workDir ?? Dir, exe) + "\"");
+            psi.UseShellExecute = false;
+            psi.RedirectStandardInput = true;
+            psi.RedirectStandardOutput = true;
+            psi.WorkingDirectory = workDir ?? Dir;
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return Process.Start(psi);
+        }
+    }
+}
