@@ -144,11 +144,12 @@ namespace BridaLia
 
         internal override void Write(object value)
         {
+            // As a put sets the element count, the elements past the value are cleared.
             T[] src = (T[])CaValue.To(value, typeof(T[]), VAL.Count);
             lock (this)
             {
-                for (int i = 0; i < src.Length; i++)
-                    VAL[i] = src[i];
+                for (int i = 0; i < VAL.Count; i++)
+                    VAL[i] = i < src.Length ? src[i] : default(T);
             }
         }
     }
