@@ -12,6 +12,11 @@ namespace Tests
 
         public HostFixture()
         {
+            // The test runner's domain gives its base directory without the trailing separator
+            // that a program's has and that the parts' paths (BaseDirectory + "HardProp.xml") expect.
+            var setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy",
+                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(AppDomain.CurrentDomain, null);
+            setup.ApplicationBase = Programs.Dir + "/";
             host = Programs.Start("epicsServerremotingserver.exe");
             string line = host.StandardOutput.ReadLine();
             Assert.Contains("EpicsServer_Remoting runs", line);
@@ -32,7 +37,7 @@ namespace Tests
     {
         public static string Dir
         {
-            get { return AppDomain.CurrentDomain.BaseDirectory; }
+            get { return AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'); }
         }
 
         /// <summary>Runs one of the programs copied beside the tests under mono, its console redirected.</summary>
