@@ -40,10 +40,14 @@ namespace Tests
             get { return AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'); }
         }
 
-        /// <summary>Runs one of the programs copied beside the tests under mono, its console redirected.</summary>
-        public static Process Start(string exe, string workDir = null)
+        /// <summary>
+        /// Runs one of the programs copied beside the tests under mono, its console redirected,
+        /// or in a terminal of its own (script) that the redirected console types into.
+        /// </summary>
+        public static Process Start(string exe, string workDir = null, bool terminal = false)
         {
-            ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(workDir ?? Dir, exe) + "\"");
+            string mono = "mono \"" + Path.Combine(workDir ?? Dir, exe) + "\"";
+            ProcessStartInfo psi = terminal ? new ProcessStartInfo("script", "-qfec '" + mono + "' /dev/null") : new ProcessStartInfo("mono", mono.Substring(5));
             psi.UseShellExecute = false;
             psi.RedirectStandardInput = true;
             psi.RedirectStandardOutput = true;

@@ -12,8 +12,9 @@ namespace jepy_text1
                 Ctest ctest = new Ctest();
                 // Scripts see the object under the name "cc".
                 scope.SetVariable("cc", ctest);
-                // The script uses Python 2 print syntax and calls the indexer getter, printing 4.
-                py.Execute("print cc[\"aa\"]", scope);
+                // The call form of print, which Python 2 and 3 both accept, calls the indexer getter
+                // and prints 4.
+                py.Execute("print(cc[\"aa\"])", scope);
                 // Waits for a key so the console output stays visible.
                 Console.ReadKey();
             }

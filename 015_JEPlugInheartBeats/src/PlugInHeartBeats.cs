@@ -111,7 +111,7 @@ namespace JEPlugIn_heartBeats
                         fs_l.Close();
                         Console.WriteLine("closed: " + fileName);
 
-                        Array newarray = list.ToArray(typeof(double[]));
+                        Array newarray = list.ToArray(typeof(double));
                         Console.WriteLine("Value Loaded: " + newarray.ToString());
 
                         return newarray;

@@ -22,7 +22,7 @@ namespace JeSequencer
 
             string myIniString = (string)iniObject;
             string[] mySeg = System.Text.RegularExpressions.Regex.Split(myIniString, ";", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            int fileSegOfIni = myIniString.IndexOf("JsmPlugIn") + 1;
+            int fileSegOfIni = Array.IndexOf(mySeg, "JsmPlugIn") + 1;
             string jsmFileName = mySeg[fileSegOfIni];
             string fileNameAndPath = AppDomain.CurrentDomain.BaseDirectory.ToString() + @"Jsm//" + jsmFileName;
             Sm = StateMachine.OpenFromFile(fileNameAndPath);
