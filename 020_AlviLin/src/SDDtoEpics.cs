@@ -43,6 +43,7 @@ namespace AlviLin
             // loading.
             doc.XmlResolver = null;
             doc.Load(path);
+            p = path;
 
             servername = doc.DocumentElement.SelectSingleNode("/Config-IOC/message-based/servername").InnerText;
             isByte = Convert.ToBoolean(doc.DocumentElement.SelectSingleNode("/Config-IOC/message-based/isByte").InnerText);
