@@ -17,6 +17,10 @@ namespace Tests
             var setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy",
                 System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(AppDomain.CurrentDomain, null);
             setup.ApplicationBase = Programs.Dir + "/";
+            // Many clients, servers and devices share this one process, and their handlers wait on
+            // pool threads (RecordVAL's timed calls): more threads from the start keep them from
+            // waiting on each other.
+            System.Threading.ThreadPool.SetMinThreads(64, 64);
             host = Programs.Start("epicsServerremotingserver.exe");
             string line = host.StandardOutput.ReadLine();
             Assert.Contains("EpicsServer_Remoting runs", line);

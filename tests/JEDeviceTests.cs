@@ -110,6 +110,7 @@ namespace Tests
             Assert.True(SpinWait.SpinUntil(() => d.myEjClient.ClientStatus == 0, 5000));
             Assert.Equal(0, d.Msg_send(new byte[] { 65, 66 }));
             Assert.True(Device.Printed("AB2"));
+            d.DisposeEJ();
         }
 
         [Fact]

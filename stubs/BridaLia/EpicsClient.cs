@@ -156,45 +156,118 @@ namespace BridaLia
         }
 
         /// <summary>
-        /// Gives the handler the current value, then every write in order, on a thread of its own,
+        /// Gives the handler the current value, then every write in order, on the monitor thread,
         /// until the channel is disposed. While the record is missing it waits for it.
         /// </summary>
         protected void Watch(Action<object> handler)
         {
-            Thread thread = new Thread(() =>
-            {
-                long seq = -1;
-                while (!disposed)
-                {
-                    object[] values;
-                    try
-                    {
-                        if (seq < 0)
-                            values = new object[] { EpicsClient.Service.Read(ChannelName, out seq) };
-                        else
-                            values = EpicsClient.Service.Wait(ChannelName, ref seq, 500);
-                    }
-                    catch
-                    {
-                        Thread.Sleep(200);
-                        continue;
-                    }
-                    foreach (object v in values)
-                    {
-                        if (disposed)
-                            return;
-                        try { handler(v); }
-                        catch (Exception e) { Console.Error.WriteLine(e); }
-                    }
-                }
-            });
-            thread.IsBackground = true;
-            thread.Start();
+            Monitors.Add(this, handler);
+        }
+
+        internal bool Disposed
+        {
+            get { return disposed; }
         }
 
         public void Dispose()
         {
             disposed = true;
+        }
+    }
+
+    /// <summary>
+    /// One thread a process watches every monitored channel, with one call to the server at a
+    /// time, and hands each handler the writes of its record in order.
+    /// </summary>
+    internal static class Monitors
+    {
+        private class Watcher
+        {
+            public EpicsChannel Channel;
+            public Action<object> Handler;
+            public long Seq = -1;
+        }
+
+        private static readonly List<Watcher> watchers = new List<Watcher>();
+        private static Thread thread;
+
+        public static void Add(EpicsChannel channel, Action<object> handler)
+        {
+            lock (watchers)
+            {
+                watchers.Add(new Watcher { Channel = channel, Handler = handler });
+                if (thread == null)
+                {
+                    thread = new Thread(Run);
+                    thread.IsBackground = true;
+                    thread.Start();
+                }
+            }
+        }
+
+        private static void Run()
+        {
+            while (true)
+            {
+                Watcher[] all;
+                lock (watchers)
+                {
+                    watchers.RemoveAll(w => w.Channel.Disposed);
+                    all = watchers.ToArray();
+                }
+                bool waiting = false;
+                foreach (Watcher w in all)
+                {
+                    if (w.Seq >= 0)
+                        continue;
+                    try
+                    {
+                        long seq;
+                        object current = EpicsClient.Service.Read(w.Channel.ChannelName, out seq);
+                        w.Seq = seq;
+                        Deliver(w, new[] { current });
+                    }
+                    catch
+                    {
+                        waiting = true;
+                    }
+                }
+                Watcher[] ready = Array.FindAll(all, w => w.Seq >= 0);
+                if (ready.Length == 0)
+                {
+                    Thread.Sleep(200);
+                    continue;
+                }
+                string[] names = Array.ConvertAll(ready, w => w.Channel.ChannelName);
+                long[] seqs = Array.ConvertAll(ready, w => w.Seq);
+                object[][] values;
+                try
+                {
+                    values = EpicsClient.Service.Wait(names, ref seqs, waiting ? 200 : 500);
+                }
+                catch
+                {
+                    Thread.Sleep(200);
+                    continue;
+                }
+                for (int i = 0; i < ready.Length; i++)
+                {
+                    ready[i].Seq = seqs[i];
+                    if (values[i] != null)
+                        Deliver(ready[i], values[i]);
+                }
+            }
+        }
+
+        private static void Deliver(Watcher w, object[] values)
+        {
+            foreach (object v in values)
+            {
+                if (w.Channel.Disposed)
+                    return;
+                try { w.Handler(v); }
+                catch (Exception e) { Console.Error.WriteLine(e); }
+            }
         }
     }
 

@@ -74,7 +74,7 @@ namespace BridaLia
             history.AddLast(new KeyValuePair<long, object>(Seq, value));
             if (history.Count > HISTORY)
                 history.RemoveFirst();
-            Monitor.PulseAll(this);
+            CaService.Signal();
         }
 
         /// <summary>Called under lock(this): the values written after seq, in order.</summary>
@@ -191,6 +191,7 @@ namespace BridaLia
     {
         internal const string Uri = "BridaLia";
         private static long seq;
+        private static readonly object changed = new object();
         private readonly Dictionary<string, EpicsRecord> records = new Dictionary<string, EpicsRecord>();
 
         internal static int Port
@@ -264,18 +265,48 @@ namespace BridaLia
             Find(name).Write(value);
         }
 
-        /// <summary>Waits up to timeout ms for writes after seq and gives them in order.</summary>
-        public object[] Wait(string name, ref long seq, int timeout)
+        /// <summary>
+        /// Waits up to timeout ms for a write to any of the records named after its seq, then
+        /// gives each record's writes since its seq, in order (null for a record that is missing).
+        /// </summary>
+        public object[][] Wait(string[] names, ref long[] seqs, int timeout)
         {
-            EpicsRecord record = Find(name);
-            lock (record)
+            DateTime end = DateTime.Now.AddMilliseconds(timeout);
+            object[][] values = new object[names.Length][];
+            while (true)
             {
-                if (record.Seq <= seq)
-                    Monitor.Wait(record, timeout);
-                object[] values = record.Since(seq);
-                seq = Math.Max(seq, record.Seq);
-                return values;
+                long observed = Interlocked.Read(ref seq);
+                bool any = false;
+                for (int i = 0; i < names.Length; i++)
+                {
+                    EpicsRecord record;
+                    lock (records)
+                        records.TryGetValue(names[i], out record);
+                    if (record == null)
+                        continue;
+                    lock (record)
+                    {
+                        values[i] = record.Since(seqs[i]);
+                        seqs[i] = Math.Max(seqs[i], record.Seq);
+                    }
+                    any |= values[i].Length > 0;
+                }
+                int left = (int)(end - DateTime.Now).TotalMilliseconds;
+                if (any || left <= 0)
+                    return values;
+                lock (changed)
+                {
+                    if (Interlocked.Read(ref seq) == observed)
+                        Monitor.Wait(changed, left);
+                }
             }
+        }
+
+        /// <summary>Wakes the waiting monitors after a write.</summary>
+        internal static void Signal()
+        {
+            lock (changed)
+                Monitor.PulseAll(changed);
         }
     }
 }
