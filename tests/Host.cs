@@ -39,6 +39,17 @@ namespace Tests
 
     public static class Programs
     {
+        /// <summary>A started server with the one driver of drivers/folder and the records given.</summary>
+        public static torneRia.JEpicsServer ServerWithDriver(string name, string folder, params LanviTix.Record_prop[] records)
+        {
+            var server = new torneRia.JEpicsServer(name, -1);
+            Assert.Equal(1, server.LoadDrivers(Path.Combine(Dir, "drivers", folder)));
+            foreach (var r in records)
+                server.AddRecord(r);
+            Assert.True(server.StartServer());
+            return server;
+        }
+
         public static string Dir
         {
             get { return AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'); }

@@ -21,12 +21,7 @@ namespace Tests
 
         private static JEpicsServer Server(params Record_prop[] records)
         {
-            var server = new JEpicsServer("T022", -1);
-            Assert.Equal(1, server.LoadDrivers(Path.Combine(Programs.Dir, "drivers", "mds")));
-            foreach (var r in records)
-                server.AddRecord(r);
-            Assert.True(server.StartServer());
-            return server;
+            return Programs.ServerWithDriver("T022", "mds", records);
         }
 
         [Fact]

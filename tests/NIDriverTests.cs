@@ -18,12 +18,7 @@ namespace Tests
 
         private static JEpicsServer Server(params Record_prop[] records)
         {
-            var server = new JEpicsServer("T010", -1);
-            Assert.Equal(1, server.LoadDrivers(Path.Combine(Programs.Dir, "drivers", "ni")));
-            foreach (var r in records)
-                server.AddRecord(r);
-            Assert.True(server.StartServer());
-            return server;
+            return Programs.ServerWithDriver("T010", "ni", records);
         }
 
         private static object Flush(JEpicsServer server, string pv)
