@@ -61,8 +61,8 @@ namespace Tests
         /// </summary>
         public static Process Start(string exe, string workDir = null, bool terminal = false)
         {
-            string mono = "mono \"" + Path.Combine(workDir ?? Dir, exe) + "\"";
-            ProcessStartInfo psi = terminal ? new ProcessStartInfo("script", "-qfec '" + mono + "' /dev/null") : new ProcessStartInfo("mono", mono.Substring(5));
+            string path = "\"" + Path.Combine(workDir ?? Dir, exe) + "\"";
+            ProcessStartInfo psi = terminal ? new ProcessStartInfo("script", "-qfec 'mono " + path + "' /dev/null") : new ProcessStartInfo("mono", path);
             psi.UseShellExecute = false;
             psi.RedirectStandardInput = true;
             psi.RedirectStandardOutput = true;

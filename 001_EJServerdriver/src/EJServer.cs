@@ -111,7 +111,7 @@ namespace EpicsJecket
                 lock (this)
                 {
                     ScanPending = true;
-                    SendToDevice(ScanCmd);
+                    MyDriver.Send_msg(ScanCmd);
                 }
             }, null, SCAN_INTERVAL, SCAN_INTERVAL);
         }
@@ -122,7 +122,7 @@ namespace EpicsJecket
             {
                 ReplyName = replyTo == Reply_to.UDP_all ? BROADCAST : ServerName;
                 ScanPending = false;
-                SendToDevice(message);
+                MyDriver.Send_msg(message);
             }
         }
 
@@ -134,11 +134,6 @@ namespace EpicsJecket
                 ScanPending = false;
                 MyDriver.Send_msg(message);
             }
-        }
-
-        private void SendToDevice(string message)
-        {
-            MyDriver.Send_msg(message);
         }
 
         private void MessageIn(BridaLia.EpicsChannel sender, object newValue)
@@ -155,7 +150,7 @@ namespace EpicsJecket
                 if (IsByte)
                     MyDriver.Send_msg(MyClient.GetByte(PV_MSG_IN, len));
                 else
-                    SendToDevice(MyClient.GetString(PV_MSG_IN, len));
+                    MyDriver.Send_msg(MyClient.GetString(PV_MSG_IN, len));
                 Put(PV_MSG_IN_Req, 0.0);
                 Put(PV_busy, 0.0);
             }

@@ -109,13 +109,14 @@ namespace BridaLia
             }
         }
 
-        private object Read(out long seq)
+        private object Read()
         {
             DateTime end = DateTime.Now.AddMilliseconds(CONNECT_WAIT);
             while (true)
             {
                 try
                 {
+                    long seq;
                     return EpicsClient.Service.Read(ChannelName, out seq);
                 }
                 catch (Exception e)
@@ -129,8 +130,7 @@ namespace BridaLia
 
         public object Get()
         {
-            long seq;
-            return CaValue.To(Read(out seq), type, 0);
+            return CaValue.To(Read(), type, 0);
         }
 
         public T Get<T>()
@@ -140,8 +140,7 @@ namespace BridaLia
 
         public T Get<T>(int count)
         {
-            long seq;
-            return (T)CaValue.To(Read(out seq), typeof(T), count);
+            return (T)CaValue.To(Read(), typeof(T), count);
         }
 
         public void Put(object value)
