@@ -27,8 +27,11 @@ namespace Tests
     <drivers><drv><name>JEDPCounter</name></drv><drv><name>MdsDriver</name></drv></drivers>
     <Devices><Device><name>dev2</name><type>pump</type></Device></Devices>
     <pvs>
-      <pv><PvName>r1</PvName><DESC>Interval</DESC><EGU>ms</EGU><HIHI>5000</HIHI><HIGH>2000</HIGH><LOW>1</LOW><LOLO>0</LOLO>
-        <SCANINTERVAL>100</SCANINTERVAL><Drv_path>cpu</Drv_path><Drv_name>JEDPCounter</Drv_name><isInput>true</isInput>
+      <pv><PvName>r1</PvName><DESC><IsDefault>true</IsDefault><DefaultValue>Interval</DefaultValue></DESC>
+        <EGU><IsDefault>true</IsDefault><DefaultValue>ms</DefaultValue></EGU><HIHI><IsDefault>true</IsDefault><DefaultValue>5000</DefaultValue></HIHI>
+        <HIGH><IsDefault>false</IsDefault><DefaultValue>2000</DefaultValue></HIGH><LOW><IsDefault>false</IsDefault><DefaultValue>1</DefaultValue></LOW>
+        <LOLO><IsDefault>false</IsDefault><DefaultValue>0</DefaultValue></LOLO><SCANINTERVAL><IsDefault>true</IsDefault><DefaultValue>100.0</DefaultValue></SCANINTERVAL>
+        <Drv_path>cpu</Drv_path><Drv_name>JEDPCounter</Drv_name><isInput>true</isInput>
         <eXtension>HeartBeats;10;0;3;9</eXtension><DataClass>1</DataClass><DataType>DOUBLE</DataType><ArrayLen>4</ArrayLen>
         <multilple>2</multilple><offset>0.5</offset><HighDisplayLimit>100</HighDisplayLimit><LowDisplayLimit>-1</LowDisplayLimit>
         <DeviceName>dev2</DeviceName><DeviceProperty>speed</DeviceProperty><DeviceDtatType>O</DeviceDtatType><PlugIns>HeartBeats;JEP_Linear</PlugIns></pv>
@@ -112,11 +115,7 @@ namespace Tests
             var text = new StringWriter();
             var listener = new GateWayTraceListener { Writer = text };
             listener.Write("Ihello");
-            string info = text.ToString();
-            Assert.Contains("Information: 1 : hello", info);
-            Assert.Contains("\nhello", info);
-            Assert.Contains("Information: hello", info);
-            Assert.EndsWith("Ihello", info);
+            Assert.Equal(" Information: 1 : hello" + Environment.NewLine, text.ToString());
 
             text.GetStringBuilder().Clear();
             listener.Write("Dtext");
@@ -129,11 +128,10 @@ namespace Tests
 
             text.GetStringBuilder().Clear();
             listener.Write("Eerr");
-            Assert.Contains("Error: 5 : err", text.ToString());
-            Assert.Contains("Error: err", text.ToString());
+            Assert.Equal(" Error: 4 : err" + Environment.NewLine, text.ToString());
             text.GetStringBuilder().Clear();
             listener.Write("Wwarn");
-            Assert.Contains("Warning: 7 : warn", text.ToString());
+            Assert.Equal(" Warning: 5 : warn" + Environment.NewLine, text.ToString());
         }
     }
 }

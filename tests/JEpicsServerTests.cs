@@ -23,7 +23,13 @@ namespace Tests
             public object GetVal(Record_prop DesRecord) { return 8.0; }
             public object SetVal(Record_prop DesRecord, object value) { Sent.Add(value); return null; }
             public bool IniHard(Record_prop IniPara) { Calls.Add("IniHard"); return true; }
-            public bool IniChannel(Record_prop DesRecord) { Calls.Add("IniChannel"); return true; }
+            public bool IniChannel(Record_prop DesRecord)
+            {
+                Calls.Add("IniChannel");
+                if (DesRecord.Drv_path == "bad")
+                    throw new InvalidOperationException("no such channel");
+                return true;
+            }
             public bool StartDriver(Record_prop DesRecord) { Calls.Add("StartDriver"); return true; }
             public void KillChannel(Record_prop DesRecord) { }
             public void KillHard(Record_prop DesRecord) { }
@@ -79,6 +85,28 @@ namespace Tests
             Assert.Contains(3.5, driver.Sent);
             Thread.Sleep(300);
             Assert.Equal(4.5, server["T018:KEEP"].PVAL);
+        }
+
+        [Fact]
+        public void ARecordWhoseChannelFailsStaysStoppedAndADisposedRecordIsFlushedNoMore()
+        {
+            var server = new Server(-1);
+            var driver = new FlushingDriver();
+            server.Add(driver);
+            server.AddRecord(Rec("T018:BAD", "TestFlush", "bad", true, -1));
+            server.AddRecord(Rec("T018:GOOD", "TestFlush", "x", true, -1));
+            server.AddRecord(Rec("T018:GONE", "TestFlush", "x", true, -1));
+            Assert.False(server.StartServer());
+            Assert.False(server.getRecord("T018:BAD").Running);
+            Assert.True(server.getRecord("T018:GOOD").Running);
+
+            // Mono's remoting can not tell disposeRecord<T> from disposeRecord, so the shared value
+            // stays; the record stops all the same.
+            try { server.getRecord("T018:GONE").Dispose(); } catch (System.Reflection.AmbiguousMatchException) { }
+            driver.Flush();
+            Assert.Equal(8.0, server["T018:GOOD"].PVAL);
+            Assert.Equal(0.0, server["T018:BAD"].PVAL);
+            Assert.Equal(0.0, server["T018:GONE"].PVAL);
         }
 
         [Fact]

@@ -42,7 +42,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ShotComesFromANumberOrAPvAndCountsAsZeroWhenUnreadable()
+        public void ShotComesFromANumberOrAPvAndAnUnreadablePvSavesNothing()
         {
             var server = Server(new Record_prop { pvName = "T022:SHOT", Drv_name = "NULL", DataType = "DOUBLE" },
                 Rec("T022:BYPV", "N1", "T022:SHOT", false), Rec("T022:AT42", "N1", "42", true),
@@ -54,9 +54,8 @@ namespace Tests
             Assert.Equal(4.0, server["T022:AT42"].PVAL);
 
             server["T022:NOSHOT"].PVAL = 9.0;
-            server.getRecord("T022:NOSHOT").BigFlush();
-            server.getRecord("T022:AT0").BigFlush();
-            Assert.Equal(9.0, server["T022:AT0"].PVAL);
+            Assert.ThrowsAny<Exception>(() => server.getRecord("T022:NOSHOT").BigFlush());
+            Assert.Throws<InvalidOperationException>(() => server.getRecord("T022:AT0").BigFlush());
             server.KillAllDrv();
         }
 

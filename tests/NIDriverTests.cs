@@ -43,6 +43,14 @@ namespace Tests
             Assert.Equal(5.0, Flush(server, "T010:AI0"));
             Assert.Equal(-5.0, Flush(server, "T010:AI1"));
             server.KillAllDrv();
+
+            // Finite DI timing leaves the AI continuous.
+            WithHardProp(x => x.Replace("<DIHardProp>TimingP:OnDemand;", "<DIHardProp>TimingP:FiniteSamples;;1000;Rising;5;"), () =>
+            {
+                var withDI = Server(Rec("T010:AI0D", "AIVoltage;Dev1/ai0", true));
+                Assert.Equal(5.0, Flush(withDI, "T010:AI0D"));
+                withDI.KillAllDrv();
+            });
         }
 
         [Fact]

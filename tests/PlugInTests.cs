@@ -170,7 +170,7 @@ namespace Tests
             var sm = new StateMachine();
             sm.InputList.Add("T016:IN", "0");
             var idle = new State(0, 0, "idle");
-            idle.AddCondition("T016:IN > 5", 1, "start");
+            idle.AddCondition("T016:IN ** 2 > 25", 1, "start");
             var run = new State(1, 1, "run");
             run.AddCondition("LIVETIME >= 1", 2, "tired");
             sm.MyStates.addState(idle);
@@ -180,7 +180,7 @@ namespace Tests
             sm.SaveToFile(Path.Combine(Programs.Dir, "Jsm", file));
             var back = StateMachine.OpenFromFile(Path.Combine(Programs.Dir, "Jsm", file));
             Assert.Equal(3, back.MyStates.States_S.Count);
-            Assert.Equal("T016:IN > 5", ((Condition)((State)back.MyStates.States_S[0]).Condi_S[0]).ConditonExpr);
+            Assert.Equal("T016:IN ** 2 > 25", ((Condition)((State)back.MyStates.States_S[0]).Condi_S[0]).ConditonExpr);
         }
 
         [Theory]
@@ -196,7 +196,8 @@ namespace Tests
             string pv = "T016:ST" + mode;
             Assert.Equal(0, Flush(server, pv));
             Thread.Sleep(300);
-            server["T016:IN"].PVAL = 7.0;
+            // A value goes into the condition as a number, not as text: -7 ** 2 would be -49.
+            server["T016:IN"].PVAL = -7.0;
             Thread.Sleep(300);
             Assert.Equal(1, Flush(server, pv));
             if (mode == "NoMonitor")

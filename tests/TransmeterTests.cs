@@ -124,20 +124,25 @@ namespace Tests
         }
 
         [Fact]
-        public void WithoutMonitorTheFlagIsPolled()
+        public void WithoutMonitorTheFlagIsPolledAndAMessageThatFailsStopsNoPolling()
         {
             var c = Records();
             c.RecordVAL["T021:FLAG"] = 0.0;
             var prop = Prop("DOUBLE");
             prop.noMonitor = true;
-            prop.mask = "^3$";
-            prop.myTemplate = "POLLED";
+            prop.revision = 2;
+            // A command left with its default mask "*", which is no regular expression, fails on
+            // every flag change.
+            prop.commands = new ArrayList { new TransCommand { mask = "^3$", template = "POLLED", name = "polled" }, new TransCommand() };
             Start(prop, true);
-            Thread.Sleep(2500);
-            Device.Clear();
-            c.RecordVAL["T021:FLAG"] = 3.0;
-            Assert.True(Device.Printed("POLLED6", 5000));
-            c.RecordVAL["T021:FLAG"] = 0.0;
+            for (int i = 0; i < 2; i++)
+            {
+                Thread.Sleep(2500);
+                Device.Clear();
+                c.RecordVAL["T021:FLAG"] = 3.0;
+                Assert.True(Device.Printed("POLLED6", 5000));
+                c.RecordVAL["T021:FLAG"] = 0.0;
+            }
         }
 
         [Fact]

@@ -40,7 +40,9 @@ public class EJDriver
 
     public void StopDriver()
     {
-        ListenerThread.Suspend();
+        // Before IinDriver there is no listener to stop.
+        if (ListenerThread != null)
+            ListenerThread.Suspend();
         return;
     }
 
@@ -63,10 +65,8 @@ public class EJDriver
         var tmpmsg = Proc_msg(message_byte);
         var MyHandler = OutMSG.BeginInvoke(tmpmsg, null, null);
 
-        // Unlike the string overload, this one returns 0 on completion without calling EndInvoke,
-        // so the handler's result is not read.
         if (MyHandler.AsyncWaitHandle.WaitOne(OUTMSG_TIMEOUT, false))
-            return 0;
+            return OutMSG.EndInvoke(MyHandler);
         return -1;
     }
 
@@ -119,9 +119,9 @@ public class EJDriver
         {
             try
             {
-                // Starting a thread that has already been started throws, and that failure is
-                // rethrown as a general exception.
-                ListenerThread.Start();
+                // The listener that StopDriver suspended goes on; resuming one that runs throws,
+                // and that failure is rethrown as a general exception.
+                ListenerThread.Resume();
             }
             catch
             {
@@ -137,6 +137,9 @@ public class EJDriver
             try
             {
                 var messageString = Console.ReadLine();
+                // The console's input has ended: no line will come any more.
+                if (messageString == null)
+                    return;
                 var enc = Encoding.ASCII;
                 tmpmsg = enc.GetBytes(messageString); // store string bytes
                 // Dispatching asynchronously keeps the loop reading the console while the server

@@ -20,8 +20,9 @@ namespace epics_server_remoting_class
         {
             myServer = new EpicsServer();
             
-            RecordList = new Hashtable();
-            RecordArrayList = new Hashtable();
+            // Remote callers add and dispose records at the same time: the writes take turns.
+            RecordList = Hashtable.Synchronized(new Hashtable());
+            RecordArrayList = Hashtable.Synchronized(new Hashtable());
         }
         #region Public functions
         public void addRecord<T>(string pvName, bool force)

@@ -149,12 +149,16 @@ namespace EpicsJecketClient
         }
 
         /// <summary>
-        /// Runs on a thread-pool thread for every change of the request-in PV, including this
-        /// client's own Put(1). An idle client ignores it, and a waiting client (2) returns to idle
-        /// before handlers run.
+        /// Runs on a thread-pool thread for every change of the request-in PV. Only the server's
+        /// reset to 0 acknowledges a request, not this client's own Put(1). An idle client ignores
+        /// it, and a waiting client (2) returns to idle before handlers run.
         /// </summary>
         private void AckInvoke(object newValue)
         {
+            if (Convert.ToDouble(newValue) != 0.0)
+            {
+                return;
+            }
             if (this.ClientSt == 0)
             {
                 return;
@@ -341,8 +345,8 @@ namespace EpicsJecketClient
                 this.MyClient[this.PV_MSG_Len].Put(num2);
                 this.WriteLog("putting Req in", true);
                 this.MyClient[this.PV_MSG_IN_Req].Put(1);
-                // Stays at 2 until the acknowledgement monitor sees the request PV change, and
-                // until then every further send returns -1.
+                // Stays at 2 until the acknowledgement monitor sees the server reset the request
+                // PV to 0, and until then every further send returns -1.
                 this.ClientSt = 2;
             }
             catch
@@ -423,11 +427,18 @@ namespace EpicsJecketClient
         {
             if (IfLog)
             {
-                // Opens and closes the file on every call in append mode. Calls arriving at the
-                // same moment from the async handlers can collide on the file lock and throw.
-                StreamWriter writer = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory.ToString() + "log.txt", true);
-                writer.WriteLine(log);
-                writer.Close();
+                // Opens and closes the file on every call in append mode. A line that collides
+                // with another writer on the file lock is dropped, so logging never fails a send
+                // or a reply.
+                try
+                {
+                    StreamWriter writer = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory.ToString() + "log.txt", true);
+                    writer.WriteLine(log);
+                    writer.Close();
+                }
+                catch (IOException)
+                {
+                }
             }
         }
 

@@ -5,9 +5,16 @@ namespace BridaLia
     public class GateWayTraceListener : TextWriterTraceListener
     {
         int id;
+        // Set while TraceEvent writes, which sends its header back through Write.
+        bool tracing;
 
         public sealed override void Write(string message)
         {
+            if (tracing)
+            {
+                base.Write(message);
+                return;
+            }
             // The message must be non-null and at least one character long, because the first
             // character is read as the priority marker and is stripped from the text that follows.
             char priority = message[0];
@@ -16,6 +23,7 @@ namespace BridaLia
             id++;
             // source traceeventtype id + ...
             string priority_description = "";
+            tracing = true;
             switch(priority)
             {
                 case 'I':
@@ -37,6 +45,10 @@ namespace BridaLia
                     priority_description = "Unkown";
                     break;
             }
+            tracing = false;
+            // An information, error or warning message has been written whole by its event.
+            if (priority == 'I' || priority == 'E' || priority == 'W')
+                return;
             this.WriteLine(message.Substring(1));
             this.WriteLine(message.Substring(1), priority_description);
             // This writes the full message, marker included.

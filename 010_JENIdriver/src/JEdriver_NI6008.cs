@@ -15,7 +15,7 @@ namespace JE_NI_driver
         /// </summary>
         Task AITask;
         /// <summary>
-        /// This is shared by the AI and DI setup. The last timing section parsed wins.
+        /// The AI timing, which GetVal and StartDriver read; DI keeps its own.
         /// </summary>
         SampleQuantityMode SampleMode;
         int SamplesPerChannel;
@@ -87,7 +87,7 @@ namespace JE_NI_driver
              * read config file
              */
             string Path = System.AppDomain.CurrentDomain.BaseDirectory.ToString();
-            XmlReader XMLreader = XmlReader.Create(Path + "HardProp.xml");
+            using XmlReader XMLreader = XmlReader.Create(Path + "HardProp.xml");
             string[] HWproperty = new string[4];
             string[] channalproperty = new string[4];
 
@@ -133,8 +133,7 @@ namespace JE_NI_driver
             XMLreader.ReadStartElement("DO");
             channalproperty[3] = XMLreader.ReadString();
 
-            // The reader is closed only on this path. An exception from the XML reads above leaves
-            // the file open.
+            // An exception from the XML reads above closes the reader as the method ends.
             XMLreader.Close();
 
             /*
@@ -243,11 +242,11 @@ namespace JE_NI_driver
                         case "ContinuousSamples":
                             SampleMode = SampleQuantityMode.ContinuousSamples;
                             // In continuous mode, each read must return the newest sample.
-                            // Overwriting unread samples and reading at offset 0 from the most
+                            // Overwriting unread samples and reading at offset -1 from the most
                             // recent sample means GetVal's ReadSingleSample never blocks on an old
-                            // backlog.
+                            // backlog or waits for the next sample.
                             AITask.Stream.ReadOverwriteMode = ReadOverwriteMode.OverwriteUnreadSamples;
-                            AITask.Stream.ReadOffset = 0;
+                            AITask.Stream.ReadOffset = -1;
                             AITask.Stream.ReadRelativeTo = ReadRelativeTo.MostRecentSample;
                             break;
                         case "FiniteSamples":
@@ -429,16 +428,16 @@ namespace JE_NI_driver
 
                 if ((timingpro[1] == "ContinuousSamples") || (timingpro[1] == "FiniteSamples"))
                 {
+                    // The DI timing stays apart from the AI SampleMode and SamplesPerChannel,
+                    // which GetVal and StartDriver use.
+                    SampleQuantityMode DISampleMode;
                     switch (timingpro[1])
                     {
                         case "ContinuousSamples":
-                            // SampleMode and SamplesPerChannel are shared with AI. A DI timing
-                            // block parsed here overwrites the AI values, and GetVal and
-                            // StartDriver later use the AI settings.
-                            SampleMode = SampleQuantityMode.ContinuousSamples;
+                            DISampleMode = SampleQuantityMode.ContinuousSamples;
                             break;
                         case "FiniteSamples":
-                            SampleMode = SampleQuantityMode.FiniteSamples;
+                            DISampleMode = SampleQuantityMode.FiniteSamples;
                             break;
                         default:
                             Console.WriteLine("DIHardProp Information does not match,NI6008 Hard Initialize Error!");
@@ -458,10 +457,10 @@ namespace JE_NI_driver
                             Console.WriteLine("DIHardProp Information does not match,NI6008 Hard Initialize Error!");
                             return false;
                     }
-                    SamplesPerChannel = int.Parse(timingpro[5]);
+                    int DISamplesPerChannel = int.Parse(timingpro[5]);
                     try
                     {
-                        DITask.Timing.ConfigureSampleClock(timingpro[2], rate, rising, SampleMode, SamplesPerChannel);
+                        DITask.Timing.ConfigureSampleClock(timingpro[2], rate, rising, DISampleMode, DISamplesPerChannel);
                         DITask.Control(TaskAction.Verify);
                         Console.WriteLine("NI6008 DI Timing Configured!");
                         Console.WriteLine(tmpS);

@@ -23,7 +23,7 @@ namespace jec_test_monitor
                 // Reads up to 12 elements of the sbyte channel and returns them as text, while the
                 // next line reads the same record directly through BridaLia.
                 Console.WriteLine(c.GetString("test:CLIENTNAMEOUT", 12));
-                Console.WriteLine(c1.Get<sbyte[]>(12).ToString());
+                Console.WriteLine(String.Join(",", c1.Get<sbyte[]>(12)));
                
                 // Blocks until Enter; each pass prints one fresh read of every channel.
                 string sa = Console.ReadLine();                

@@ -86,8 +86,10 @@ namespace JEpicsServer_driver
 
         public void KillHard(Record_prop DesRecord)
         {
-            // Clearing the table lets a later IniHard add the keys again; the counters are dropped
-            // without being disposed.
+            // Clearing the table lets a later IniHard add the keys again; the counters are released
+            // first.
+            foreach (DictionaryEntry pc in PCChannels)
+                ((PerformanceCounter)pc.Value).Dispose();
             PCChannels.Clear();
             IsRunning = false;
         }

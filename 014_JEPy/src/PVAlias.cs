@@ -39,14 +39,14 @@ namespace JEPy
         public static PVAliases Load(String path)
         {
             XmlSerializer deserializer = new XmlSerializer(typeof(PVAliases));
-            Stream sr = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            using Stream sr = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             XmlReaderSettings settings = new XmlReaderSettings();
             // DTDs and external resolution are turned off, so the alias file cannot pull in
             // outside entities.
             settings.DtdProcessing = DtdProcessing.Prohibit;
             settings.XmlResolver = null;
-            XmlReader reader = XmlReader.Create(sr, settings);
-            // A malformed file throws here before the stream is closed, leaving it open.
+            using XmlReader reader = XmlReader.Create(sr, settings);
+            // A malformed file throws here; the reader and the stream are closed as the method ends.
             PVAliases result = (PVAliases)deserializer.Deserialize(reader);
             reader.Close();
             sr.Close();

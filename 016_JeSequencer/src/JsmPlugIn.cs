@@ -53,27 +53,31 @@ namespace JeSequencer
         }
         public bool RunPlugIn(IJERecord myRecord)
         {
-            if (!isFirstRun)
+            // The inputs change on the monitor thread too: both take the machine in turn.
+            lock (Sm)
             {
-                if (Sm.CurrentState != (int)myRecord.PVAL) //如果在别的地方改变了这个值，那么就把Sm的CurrentState也改了。
-                    if (Sm.MyStates.containState((int)myRecord.PVAL)) //有这个状态
-                    {
-                        Sm.CurrentState = (int)myRecord.PVAL;
-                        Sm.inputChanged();
-                    }
+                if (!isFirstRun)
+                {
+                    if (Sm.CurrentState != (int)myRecord.PVAL) //如果在别的地方改变了这个值，那么就把Sm的CurrentState也改了。
+                        if (Sm.MyStates.containState((int)myRecord.PVAL)) //有这个状态
+                        {
+                            Sm.CurrentState = (int)myRecord.PVAL;
+                            Sm.inputChanged();
+                        }
+                }
+                else
+                {
+                    myRecord.PVAL = Sm.CurrentState;
+                }
+                if (noMonitorMode)
+                {
+                    changeInputWithoutMonitor();
+                }
+                Sm.UpdateState();
+                myRecord.VAL = Sm.CurrentState;
+                isFirstRun = false;
+                return true;
             }
-            else
-            {
-                myRecord.PVAL = Sm.CurrentState;
-            }
-            if (noMonitorMode)
-            {
-                changeInputWithoutMonitor();
-            }
-            Sm.UpdateState();
-            myRecord.VAL = Sm.CurrentState;
-            isFirstRun = false;
-            return true;
         }
         public void KillPlugIn()
         {
@@ -82,8 +86,11 @@ namespace JeSequencer
         private void ChageInput(EpicsChannel sender, Object newValue)
         {
             ExtTimeType<string> newValue_p = (ExtTimeType<string>)newValue;
-            Sm.InputList[sender.ChannelName] = newValue_p.Value.ToString();
-            Sm.inputChanged();
+            lock (Sm)
+            {
+                Sm.InputList[sender.ChannelName] = newValue_p.Value.ToString();
+                Sm.inputChanged();
+            }
         }
         private void changeInputWithoutMonitor()
         {

@@ -281,11 +281,18 @@ namespace JeSequencer
         public bool CheckMe(Hashtable InputList)
         {
             string hoho = ConditonExpr;
+            // Each input name becomes a variable of the scope that holds its value (a number when
+            // it reads as one), so a value is never run as code.
+            ScriptScope inputs = pyEng.CreateScope();
+            int n = 0;
             foreach (DictionaryEntry item in InputList)
             {
-                hoho = System.Text.RegularExpressions.Regex.Replace(hoho, item.Key.ToString(), item.Value.ToString());
+                string name = "_input" + n++;
+                double number;
+                hoho = System.Text.RegularExpressions.Regex.Replace(hoho, item.Key.ToString(), name);
+                inputs.SetVariable(name, double.TryParse(item.Value.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out number) ? (object)number : item.Value.ToString());
             }
-            if (pyEng.Execute<bool>(hoho))
+            if (pyEng.Execute<bool>(hoho, inputs))
             {
                 return true;
             }

@@ -189,7 +189,7 @@ namespace torneRia
         /// </summary>
         public override void Dispose()
         {
-            IsRunning = false;
+            base.Dispose();
             ParentRemoteServer.disposeRecordArray<T>(MyPvName);
         }
     }

@@ -1,3 +1,4 @@
+using System;
 using epics_server_remoting_class;
 using LanviTix;
 
@@ -46,7 +47,7 @@ namespace torneRia
         public static object DefaultGetHard(JEpicsRecord myEJrecord)
         {
             object tmp = ((JEpicsRecord<T>)myEJrecord).ValA;
-            return (double)tmp + 1;
+            return Convert.ToDouble(tmp) + 1;
         }
         public override object VAL
         {
@@ -137,11 +138,11 @@ namespace torneRia
 
 
         /// <summary>
-        /// Removes the shared value but leaves IsRunning set, so timers or driver signals still
-        /// call flush.
+        /// Stops flushing before removing the shared value.
         /// </summary>
         public override void Dispose()
         {
+            base.Dispose();
             ParentRemoteServer.disposeRecord<T>(MyPvName);
         }
     }

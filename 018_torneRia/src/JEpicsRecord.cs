@@ -187,7 +187,8 @@ namespace torneRia
         }
 
         /// <summary>
-        /// Any exception from the driver is turned into false; no driver counts as success.
+        /// A channel the driver refuses, or any exception from the driver, gives false; no driver
+        /// counts as success.
         /// </summary>
         protected bool IniRecordDriver()
         {
@@ -195,8 +196,7 @@ namespace torneRia
             {
                 try
                 {
-                    myDriver.IniChannel(myRecordProp);
-                    return true;
+                    return myDriver.IniChannel(myRecordProp);
                 }
                 catch
                 {
@@ -257,8 +257,16 @@ namespace torneRia
             }
         }
 
+        /// <summary>
+        /// Stops what StartRecord started: the record's timer and the driver's signal.
+        /// </summary>
         public virtual void Dispose()
         {
+            IsRunning = false;
+            if (FlushTimer != null)
+                FlushTimer.Dispose();
+            if (myDriver != null)
+                myDriver.OnFlush -= BigFlush;
         }
     }
 }

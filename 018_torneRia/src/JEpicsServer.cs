@@ -56,6 +56,7 @@ namespace torneRia
 
             PlugIns = new Hashtable();
             PlugInType = new Hashtable();
+            FailedRecords = new ArrayList();
 
             SvrScanInterval = ScanInterval;
             SvrName = ServerName;
@@ -90,42 +91,45 @@ namespace torneRia
         /// <param name="MyProp">record property</param>
         public void AddRecord<T>(Record_prop MyProp)
         {
-            if (JERecordList.Contains(MyProp.pvName))
+            // The server scan reads the list on its timer thread.
+            lock (JERecordList)
             {
-                ((JEpicsRecord)(JERecordList[(MyProp.pvName)])).Dispose();
-                JERecordList.Remove(MyProp.pvName);
-            }
+                if (JERecordList.Contains(MyProp.pvName))
+                {
+                    ((JEpicsRecord)(JERecordList[(MyProp.pvName)])).Dispose();
+                    JERecordList.Remove(MyProp.pvName);
+                }
 
-            // DataClass zero makes a single-value record; any other value makes an array record.
-            if (MyProp.DataClass == 0)
-            {
-                // A driver name that is not loaded gives a record with no driver, which then reads
-                // and writes only the shared value.
-                if (Drivers.Contains(MyProp.Drv_name))
+                // DataClass zero makes a single-value record; any other value makes an array record.
+                if (MyProp.DataClass == 0)
                 {
-                    JEpicsRecord<T> tmp = new JEpicsRecord<T>(myRemoteserver, MyProp, (IJEDriver)(Drivers[MyProp.Drv_name]), this);
-                    JERecordList.Add(MyProp.pvName, tmp);
+                    // A driver name that is not loaded gives a record with no driver, which then reads
+                    // and writes only the shared value.
+                    if (Drivers.Contains(MyProp.Drv_name))
+                    {
+                        JEpicsRecord<T> tmp = new JEpicsRecord<T>(myRemoteserver, MyProp, (IJEDriver)(Drivers[MyProp.Drv_name]), this);
+                        JERecordList.Add(MyProp.pvName, tmp);
+                    }
+                    else
+                    {
+                        JEpicsRecord<T> tmp = new JEpicsRecord<T>(myRemoteserver, MyProp, null, this);
+                        JERecordList.Add(MyProp.pvName, tmp);
+                    }
                 }
                 else
                 {
-                    JEpicsRecord<T> tmp = new JEpicsRecord<T>(myRemoteserver, MyProp, null, this);
-                    JERecordList.Add(MyProp.pvName, tmp);
+                    if (Drivers.Contains(MyProp.Drv_name))
+                    {
+                        JEpicsArray<T> tmp = new JEpicsArray<T>(myRemoteserver, MyProp, (IJEDriver)(Drivers[MyProp.Drv_name]), this);
+                        JERecordList.Add(MyProp.pvName, tmp);
+                    }
+                    else
+                    {
+                        JEpicsArray<T> tmp = new JEpicsArray<T>(myRemoteserver, MyProp, null, this);
+                        JERecordList.Add(MyProp.pvName, tmp);
+                    }
                 }
             }
-            else
-            {
-                if (Drivers.Contains(MyProp.Drv_name))
-                {
-                    JEpicsArray<T> tmp = new JEpicsArray<T>(myRemoteserver, MyProp, (IJEDriver)(Drivers[MyProp.Drv_name]), this);
-                    JERecordList.Add(MyProp.pvName, tmp);
-                }
-                else
-                {
-                    JEpicsArray<T> tmp = new JEpicsArray<T>(myRemoteserver, MyProp, null, this);
-                    JERecordList.Add(MyProp.pvName, tmp);
-                }
-            }
-                
         }
 
         /// <summary>
@@ -170,8 +174,7 @@ namespace torneRia
             string[] file = System.IO.Directory.GetFiles(PluginPath);
             foreach (string dll in file)
             {
-                // A file name with no dot makes LastIndexOf return -1 and Substring throw.
-                string Extends = dll.Substring(dll.LastIndexOf("."));
+                string Extends = System.IO.Path.GetExtension(dll);
                 if (Extends != ".dll")
                 {
                     continue;
@@ -227,7 +230,7 @@ namespace torneRia
             string[] file = System.IO.Directory.GetFiles(DriverPath);
             foreach (string dll in file)
             {
-                string Extends = dll.Substring(dll.LastIndexOf("."));
+                string Extends = System.IO.Path.GetExtension(dll);
                 if (Extends != ".dll")
                 {
                     continue;
@@ -296,7 +299,9 @@ namespace torneRia
                 return;
             foreach (DictionaryEntry record in JERecordList)
             {
-                ((JEpicsRecord)(record.Value)).IniRecord();
+                // A record whose driver channel did not initialise is not started.
+                if (((JEpicsRecord)(record.Value)).IniRecord() == false)
+                    FailedRecords.Add(record.Key);
             }
         }
 
@@ -308,6 +313,8 @@ namespace torneRia
                 return;
             foreach (DictionaryEntry record in JERecordList)
             {
+                if (FailedRecords.Contains(record.Key))
+                    continue;
                 ((JEpicsRecord)(record.Value)).StartRecord();
             }
         }
@@ -335,7 +342,7 @@ namespace torneRia
 
             IsRunning = true;
 
-            return IsRunning;
+            return FailedRecords.Count == 0;
         }
 
         public void KillAllDrv()
@@ -401,14 +408,17 @@ namespace torneRia
       /// </summary>
         public  void BenchFlush()
         {
-
-            foreach (DictionaryEntry record in JERecordList)
+            // AddRecord takes the list in turn, so it never changes under this scan.
+            lock (JERecordList)
             {
-                if (((JEpicsRecord)(record.Value)).Running == true
-                    && (((JEpicsRecord)(record.Value)).myRecordProp.SCANINTERVAL == 0))
+                foreach (DictionaryEntry record in JERecordList)
                 {
-                    ((JEpicsRecord)(record.Value)).BigFlush();
-                }            
+                    if (((JEpicsRecord)(record.Value)).Running == true
+                        && (((JEpicsRecord)(record.Value)).myRecordProp.SCANINTERVAL == 0))
+                    {
+                        ((JEpicsRecord)(record.Value)).BigFlush();
+                    }            
+                }
             }
         }
 
@@ -441,6 +451,10 @@ namespace torneRia
         protected bool IsRunning;
         protected bool IsScanning;
         protected Hashtable JERecordList;
+        /// <summary>
+        /// Names of the records whose IniRecord failed at StartServer.
+        /// </summary>
+        protected ArrayList FailedRecords;
         
         private System.Threading.Timer FlushTimer;
         private TimerCallback FlushDelegate;

@@ -196,7 +196,15 @@ namespace LanviTix
                 /// </summary>
                 public void DisposeDevice()
                 {
-                        ((JEpicsServer)Parent).DisposeRecord<sbyte>(DevicePV);
+                        // Nothing is served before PublishDevice.
+                        if (JEClientCmd == null)
+                                return;
+                        // The device record and the command records are arrays or of another
+                        // type, so each is disposed as the record it is.
+                        ((JEpicsServer)Parent).getRecord(DevicePV).Dispose();
+                        ((JEpicsServer)Parent).getRecord(PREFIX_CMD_PV + MyName).Dispose();
+                        JEClientCmd.DisposeAll();
+                        ((JEpicsServer)Parent).getRecord(PREFIX_CMDFLAG_PV + MyName).Dispose();
                 }
 
                 /// <summary>
@@ -227,6 +235,7 @@ namespace LanviTix
                         }
                         catch
                         {
+                                tClient.DisposeAll();
                                 // Every failure (connection, decoding or binder rejection) becomes
                                 // this same SystemException, and the inner exception is not
                                 // attached.

@@ -145,32 +145,30 @@ namespace AlviLin
                         switch (vNode.Name)
                         {
                             case "DESC":
-                                // Takes the first child of the block, so the order of the elements
-                                // inside DESC, EGU and the alarm blocks decides which text is
-                                // read.
-                                rd.DESC = vNode.FirstChild.InnerText;
+                                // DESC, EGU, the alarm blocks and SCANINTERVAL give their value in
+                                // DefaultValue, beside the IsDefault flag.
+                                rd.DESC = vNode["DefaultValue"].InnerText;
                                 break;
                             case "EGU":
-                                rd.EGU = vNode.FirstChild.InnerText;
+                                rd.EGU = vNode["DefaultValue"].InnerText;
                                 break;
                             case "HIHI":
                                 {
-                                    rd.HIHI = Convert.ToDouble(vNode.FirstChild.InnerText);
+                                    rd.HIHI = Convert.ToDouble(vNode["DefaultValue"].InnerText);
                                     break;
                                 }
                             case "HIGH":
-                                rd.HIGH = Convert.ToDouble(vNode.FirstChild.InnerText);
+                                rd.HIGH = Convert.ToDouble(vNode["DefaultValue"].InnerText);
                                 break;
                             case "LOW":
-                                rd.LOW = Convert.ToDouble(vNode.FirstChild.InnerText);
+                                rd.LOW = Convert.ToDouble(vNode["DefaultValue"].InnerText);
                                 break;
                             case "LOLO":
-                                rd.LOLO = Convert.ToDouble(vNode.FirstChild.InnerText);
+                                rd.LOLO = Convert.ToDouble(vNode["DefaultValue"].InnerText);
                                 break;
                             case "SCANINTERVAL":
-                                // The value must be an integer string. A text such as "2.0" makes
-                                // Convert.ToInt32 throw a FormatException.
-                                rd.SCANINTERVAL = Convert.ToInt32(vNode.FirstChild.InnerText);
+                                // A decimal text such as "2.0" is rounded to whole milliseconds.
+                                rd.SCANINTERVAL = Convert.ToInt32(Convert.ToDouble(vNode["DefaultValue"].InnerText));
                                 break;
                             case "Drv_path":
                                 rd.Drv_path = vNode.FirstChild.InnerText;

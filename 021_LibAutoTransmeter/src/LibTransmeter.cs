@@ -158,7 +158,7 @@ namespace LibAutoTransmeter
         public static TranmeterProp loadMe(string filePath)
         {
             XmlSerializer deserializer = new XmlSerializer(typeof(TranmeterProp));
-            Stream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            using Stream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 
             TranmeterProp temp = (TranmeterProp)deserializer.Deserialize(fs);
             fs.Close();
@@ -278,6 +278,8 @@ namespace LibAutoTransmeter
             else
             {
                 threadCheck = new Thread(checkFlag);
+                // The polling never ends by itself, so it must not keep the process alive.
+                threadCheck.IsBackground = true;
                 threadCheck.Start();
 
                 Console.WriteLine("Not Using Monitor!!");
@@ -286,8 +288,8 @@ namespace LibAutoTransmeter
         }
 
         /// <summary>
-        /// Polling loop used when noMonitor is set; it never exits, so the thread lives as long as
-        /// the process.
+        /// Polling loop used when noMonitor is set; it never exits, and its background thread ends
+        /// with the process.
         /// </summary>
         void checkFlag()
         {
@@ -382,10 +384,20 @@ namespace LibAutoTransmeter
                 }
 
                 // Flag changed
+                doLog("Flag Changed, Last= " + tFlagLastVal + " New= " + tFlagNewVal);
+
                 tFlagLastVal = tFlagNewVal;        // record
 
-                doLog("Flag Changed, Last= " + tFlagLastVal + " New= " + tFlagNewVal);
-                DoFlagChanged(tFlagNewVal);   // do when 
+                try
+                {
+                    DoFlagChanged(tFlagNewVal);   // do when 
+                }
+                catch (Exception e)
+                {
+                    // A message that can not be made or sent is dropped, and the polling goes on.
+                    Console.WriteLine("Sending failed: " + e.Message);
+                    doLog("Sending failed: " + e.Message);
+                }
                 if (OnFlagChange != null)
                 {
                     doLog("Event Trigered");
@@ -403,8 +415,20 @@ namespace LibAutoTransmeter
             doLog("Monitor: Flag Changed, New= " + newValue.ToString());
 
             // Runs message building on a thread pool thread so the monitor callback returns at
-            // once; the event below may fire before sending finishes.
-            myFlagChange.BeginInvoke(newValue, null, null);
+            // once; the event below may fire before sending finishes. A failure is told when it
+            // ends.
+            myFlagChange.BeginInvoke(newValue, delegate (IAsyncResult ar)
+            {
+                try
+                {
+                    myFlagChange.EndInvoke(ar);
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("Sending failed: " + e.Message);
+                    doLog("Sending failed: " + e.Message);
+                }
+            }, null);
 
             if (OnFlagChange != null)
             {

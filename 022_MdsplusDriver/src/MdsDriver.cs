@@ -41,7 +41,8 @@ namespace MdsplusDriver
 
         /// <summary>
         /// Resolves the shot field: a numeric string is used directly, otherwise it is treated as a
-        /// live channel name whose current value is read. Any failure in both paths yields shot 0.
+        /// live channel name whose current value is read. A channel that can not be read, or does
+        /// not hold a whole number, throws, so nothing is loaded from or saved to a wrong shot.
         /// </summary>
         private int getShot(string strShot)
         {
@@ -53,19 +54,16 @@ namespace MdsplusDriver
             }
             catch
             {
+                JECLient client = new JECLient();
                 try
                 {
-                    JECLient client = new JECLient();
                     client.AddChannel(strShot);
-                    // The client is only disposed on success; an exception here skips DisposeAll.
                     int shot = Convert.ToInt32(client.RecordVAL[strShot].ToString());
-                    client.DisposeAll();
                     return shot;
                 }
-                catch
+                finally
                 {
-                    return 0;
-                    
+                    client.DisposeAll();
                 }
             }
         }
