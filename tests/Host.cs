@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Starts the record host (023) as a process, as a user would, for the whole run.</summary>
+    /// <summary>Starts the record host (epicsServerremotingserver) as a process, as a user would, for the whole run.</summary>
     public class HostFixture : IDisposable
     {
         private readonly Process host;

@@ -116,7 +116,7 @@ namespace Tests
         [Fact]
         public void JetestServesItsRecordsAndDevicesToAnotherProcess()
         {
-            string dir = Programs.Dir.Replace("/tests/bin/", "/017_Jetest2/bin/");
+            string dir = Programs.Dir.Replace("/tests/bin/", "/Jetest2/bin/");
             Process p = Programs.Start("Jetest2.exe", dir);
             p.OutputDataReceived += (s, e) => { };
             p.BeginOutputReadLine();

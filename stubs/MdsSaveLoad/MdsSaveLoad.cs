@@ -1,7 +1,7 @@
 // Stand-in for access to an MDSplus data server, which is not here. What is saved is kept per
 // host, tree, shot and node in a file under a folder of its own (MdsSaveLoad in the temporary
-// folder), so that a later process loads it; no server is called. Only the members that 022 calls
-// are here.
+// folder), so that a later process loads it; no server is called. Only the members that
+// MdsplusDriver calls are here.
 using System;
 using System.Globalization;
 using System.IO;

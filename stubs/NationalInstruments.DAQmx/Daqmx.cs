@@ -1,7 +1,7 @@
 // Stand-in for the device vendor's DAQmx library (outside code, and a device, that are not here).
 // It simulates one device, "Dev1": analog inputs Dev1/ai0..ai7 read the midpoint of their
 // configured range, and digital lines Dev1/portN/lineM keep what a DO channel wrote, so a DI
-// channel on the same lines reads it back. Only the members that 010 calls are here.
+// channel on the same lines reads it back. Only the members that JENIdriver calls are here.
 using System;
 using System.Collections.Generic;
 
