@@ -8,9 +8,9 @@ using System.Text.RegularExpressions;
 
 using LanviTix;
 
-namespace JEPlugIn_heartBeats
+namespace JEPlugIn_SaveLoader
 {
-    public class PlugInHeartBeats : IJEPlugIn
+    public class PlugInSaveLoader : IJEPlugIn
     {
 
         /// <summary>	/// プラグイン名を返す
