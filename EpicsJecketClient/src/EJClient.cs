@@ -39,66 +39,9 @@ namespace EpicsJecketClient
         private string PV_MSG_OUT;
         private string PV_ClientName;
         private string PV_ClientName_Out;
-        private Message_ackHandler Message_ackEvent;
-        private Message_ArriveHandler Message_arriveEvent;
+        public event Message_ackHandler OnMessage_Ack;
 
-        public event Message_ackHandler OnMessage_Ack
-        {
-            // A lock-free add: it retries the compare-exchange until no other thread has changed
-            // the handler list between the read and the swap.
-            add
-            {
-                Message_ackHandler handler2;
-                Message_ackHandler message_ackEvent = this.Message_ackEvent;
-                do
-                {
-                    handler2 = message_ackEvent;
-                    Message_ackHandler handler3 = (Message_ackHandler) Delegate.Combine(handler2, value);
-                    message_ackEvent = Interlocked.CompareExchange<Message_ackHandler>(ref this.Message_ackEvent, handler3, handler2);
-                }
-                while (message_ackEvent != handler2);
-            }
-            remove
-            {
-                Message_ackHandler handler2;
-                Message_ackHandler message_ackEvent = this.Message_ackEvent;
-                do
-                {
-                    handler2 = message_ackEvent;
-                    Message_ackHandler handler3 = (Message_ackHandler) Delegate.Remove(handler2, value);
-                    message_ackEvent = Interlocked.CompareExchange<Message_ackHandler>(ref this.Message_ackEvent, handler3, handler2);
-                }
-                while (message_ackEvent != handler2);
-            }
-        }
-
-        public event Message_ArriveHandler OnMessage_Arrive
-        {
-            add
-            {
-                Message_ArriveHandler handler2;
-                Message_ArriveHandler message_arriveEvent = this.Message_arriveEvent;
-                do
-                {
-                    handler2 = message_arriveEvent;
-                    Message_ArriveHandler handler3 = (Message_ArriveHandler) Delegate.Combine(handler2, value);
-                    message_arriveEvent = Interlocked.CompareExchange<Message_ArriveHandler>(ref this.Message_arriveEvent, handler3, handler2);
-                }
-                while (message_arriveEvent != handler2);
-            }
-            remove
-            {
-                Message_ArriveHandler handler2;
-                Message_ArriveHandler message_arriveEvent = this.Message_arriveEvent;
-                do
-                {
-                    handler2 = message_arriveEvent;
-                    Message_ArriveHandler handler3 = (Message_ArriveHandler) Delegate.Remove(handler2, value);
-                    message_arriveEvent = Interlocked.CompareExchange<Message_ArriveHandler>(ref this.Message_arriveEvent, handler3, handler2);
-                }
-                while (message_arriveEvent != handler2);
-            }
-        }
+        public event Message_ArriveHandler OnMessage_Arrive;
 
         /// <summary>
         /// Reading the status also updates it: a disconnected request channel forces -1, and
@@ -112,7 +55,7 @@ namespace EpicsJecketClient
                 {
                     if (this.MyClient[this.PV_MSG_IN_Req].Status != ChannelStatus.Connected)
                     {
-                        this.WriteLog("getting status from server", true);
+                        this.WriteLog("getting status from server", IFLOG);
                         this.ClientSt = -1;
                     }
                     else if (this.ClientSt == -1)
@@ -167,9 +110,9 @@ namespace EpicsJecketClient
             {
                 this.ClientSt = 0;
             }
-            if (this.Message_ackEvent != null)
+            if (this.OnMessage_Ack != null)
             {
-                this.Message_ackEvent(null);
+                this.OnMessage_Ack(null);
             }
         }
 
@@ -189,61 +132,61 @@ namespace EpicsJecketClient
 
                     case 1:
                     {
-                        this.WriteLog("get client name", true);
-                        string str = this.MyClient.GetString(this.PV_ClientName_Out);
+                        this.WriteLog("get client name", IFLOG);
+                        string replyName = this.MyClient.GetString(this.PV_ClientName_Out);
                         // Accepts replies addressed to this client or to "ALL". A reply for
                         // another client is left untouched.
-                        if ((str == this.ClientName) || (str == "ALL"))
+                        if ((replyName == this.ClientName) || (replyName == BROADCAST))
                         {
                             object MSG = null;
-                            this.WriteLog("getting msg len out", true);
+                            this.WriteLog("getting msg len out", IFLOG);
                             // The length PV arrives as a double and is truncated to an int count
                             // of elements to read.
-                            int num = (int) (double) this.MyClient[this.PV_MSG_Len_OUT].Get();
+                            int len = (int) (double) this.MyClient[this.PV_MSG_Len_OUT].Get();
                             if (this.ByteCMD)
                             {
-                                this.WriteLog("getting out msg", true);
-                                MSG = this.MyClient.GetByte(this.PV_MSG_OUT, num);
+                                this.WriteLog("getting out msg", IFLOG);
+                                MSG = this.MyClient.GetByte(this.PV_MSG_OUT, len);
                             }
                             else
                             {
-                                this.WriteLog("getting out msg", true);
-                                MSG = this.MyClient.GetString(this.PV_MSG_OUT, num);
+                                this.WriteLog("getting out msg", IFLOG);
+                                MSG = this.MyClient.GetString(this.PV_MSG_OUT, len);
                             }
-                            if (this.Message_arriveEvent != null)
+                            if (this.OnMessage_Arrive != null)
                             {
-                                this.Message_arriveEvent(MSG);
+                                this.OnMessage_Arrive(MSG);
                             }
                         }
                         break;
                     }
                     case 2:
                     {
-                        string str2 = this.MyClient.GetString(this.PV_ClientName_Out);
-                        if ((str2 == this.ClientName) || (str2 == "ALL"))
+                        string replyName = this.MyClient.GetString(this.PV_ClientName_Out);
+                        if ((replyName == this.ClientName) || (replyName == BROADCAST))
                         {
-                            object obj3 = null;
-                            this.WriteLog("getting msg len out", true);
-                            int num2 = (int) (double) this.MyClient[this.PV_MSG_Len_OUT].Get();
+                            object MSG = null;
+                            this.WriteLog("getting msg len out", IFLOG);
+                            int len = (int) (double) this.MyClient[this.PV_MSG_Len_OUT].Get();
                             if (this.ByteCMD)
                             {
-                                this.WriteLog("getting out msg", true);
-                                obj3 = this.MyClient.GetByte(this.PV_MSG_OUT, num2);
+                                this.WriteLog("getting out msg", IFLOG);
+                                MSG = this.MyClient.GetByte(this.PV_MSG_OUT, len);
                             }
                             else
                             {
-                                this.WriteLog("getting out msg", true);
-                                obj3 = this.MyClient.GetString(this.PV_MSG_OUT, num2);
+                                this.WriteLog("getting out msg", IFLOG);
+                                MSG = this.MyClient.GetString(this.PV_MSG_OUT, len);
                             }
                             // A reply for "ALL" is left set for the other clients to read. Only a
                             // reply addressed to this client is acknowledged by writing 0 back.
-                            if (str2 != "ALL")
+                            if (replyName != BROADCAST)
                             {
                                 this.MyClient[this.PV_MSG_OUT_Req].Put(0);
                             }
-                            if (this.Message_arriveEvent != null)
+                            if (this.OnMessage_Arrive != null)
                             {
-                                this.Message_arriveEvent(obj3);
+                                this.OnMessage_Arrive(MSG);
                             }
                         }
                         break;
@@ -255,21 +198,21 @@ namespace EpicsJecketClient
                         // name that starts the same way also matches. Every reply is delivered
                         // regardless of who it was for, but only one matching this name is
                         // cleared.
-                        string str3 = this.MyClient.GetString(this.PV_ClientName_Out, this.ClientNameSbyte.Length);
-                        int num = (int) (double) this.MyClient[this.PV_MSG_Len_OUT].Get();
+                        string replyName = this.MyClient.GetString(this.PV_ClientName_Out, this.ClientNameSbyte.Length);
+                        int len = (int) (double) this.MyClient[this.PV_MSG_Len_OUT].Get();
                         if (this.ByteCMD)
                         {
-                            MSG = this.MyClient.GetByte(this.PV_MSG_OUT, num);
+                            MSG = this.MyClient.GetByte(this.PV_MSG_OUT, len);
                         }
                         else
                         {
-                            MSG = this.MyClient.GetString(this.PV_MSG_OUT, num);
+                            MSG = this.MyClient.GetString(this.PV_MSG_OUT, len);
                         }
-                        if (this.Message_arriveEvent != null)
+                        if (this.OnMessage_Arrive != null)
                         {
-                            this.Message_arriveEvent(MSG);
+                            this.OnMessage_Arrive(MSG);
                         }
-                        if (str3 == this.ClientName)
+                        if (replyName == this.ClientName)
                         {
                             this.MyClient[this.PV_MSG_OUT_Req].Put(0);
                         }
@@ -303,47 +246,47 @@ namespace EpicsJecketClient
 
         public int Msg_send(string message)
         {
-            int num2;
-            int num = 0;
+            int len;
+            int busyReads = 0;
             Random random = new Random();
             // Only one message may be in flight per client. A second send before the
             // acknowledgement gets -1 without touching the server.
             if (this.ClientSt != 0)
             {
-                this.WriteLog("server busy ,exit sending", true);
+                this.WriteLog("server busy ,exit sending", IFLOG);
                 return -1;
             }
             this.ClientSt = 1;
             try
             {
-                this.WriteLog("getting if busy", true);
+                this.WriteLog("getting if busy", IFLOG);
                 // Waits while the server reports busy, sleeping a random 30 to 499 ms between
                 // polls so that clients sharing a server do not poll in step. The ninth busy
                 // reading gives up with -3 and returns the state to idle so a later send can
                 // retry.
                 while (this.MyClient[this.PV_busy].Get<double>() != 0.0)
                 {
-                    this.WriteLog("getting if busy,OK", true);
+                    this.WriteLog("getting if busy,OK", IFLOG);
                     Thread.Sleep(random.Next(30, 500));
-                    if (++num > 8)
+                    if (++busyReads > 8)
                     {
-                        this.WriteLog("server time out", true);
+                        this.WriteLog("server time out", IFLOG);
                         this.ClientSt = 0;
                         return -3;
                     }
                 }
-                this.WriteLog("putting client name", true);
+                this.WriteLog("putting client name", IFLOG);
                 // The name, message and length are all written before the request flag. The server
                 // may act as soon as the request is raised, so posting the flag any earlier would
                 // let it read stale fields.
                 this.MyClient[this.PV_ClientName].Put(this.ClientNameSbyte);
-                this.WriteLog("putting message", true);
+                this.WriteLog("putting message", IFLOG);
                 // The length posted is the count returned by SetString, not message.Length, so the
                 // server reads exactly what was written to the channel.
-                num2 = this.MyClient.SetString(this.PV_MSG_IN, message);
-                this.WriteLog("putting len", true);
-                this.MyClient[this.PV_MSG_Len].Put(num2);
-                this.WriteLog("putting Req in", true);
+                len = this.MyClient.SetString(this.PV_MSG_IN, message);
+                this.WriteLog("putting len", IFLOG);
+                this.MyClient[this.PV_MSG_Len].Put(len);
+                this.WriteLog("putting Req in", IFLOG);
                 this.MyClient[this.PV_MSG_IN_Req].Put(1);
                 // Stays at 2 until the acknowledgement monitor sees the server reset the request
                 // PV to 0, and until then every further send returns -1.
@@ -361,8 +304,8 @@ namespace EpicsJecketClient
 
         public int Msg_send(byte[] message)
         {
-            int num2;
-            int num = 0;
+            int len;
+            int busyReads = 0;
             Random random = new Random();
             if (this.ClientSt != 0)
             {
@@ -371,26 +314,26 @@ namespace EpicsJecketClient
             this.ClientSt = 1;
             try
             {
-                this.WriteLog("getting busy", true);
+                this.WriteLog("getting busy", IFLOG);
                 // The byte variant polls faster and gives up sooner than the string one: 10 to 99
                 // ms per sleep, and the sixth busy reading returns -3.
                 while (this.MyClient[this.PV_busy].Get<double>() != 0.0)
                 {
-                    this.WriteLog("getting ok", true);
+                    this.WriteLog("getting ok", IFLOG);
                     Thread.Sleep(random.Next(10, 100));
-                    if (++num > 5)
+                    if (++busyReads > 5)
                     {
                         this.ClientSt = 0;
                         return -3;
                     }
                 }
-                this.WriteLog("putting name", true);
+                this.WriteLog("putting name", IFLOG);
                 this.MyClient[this.PV_ClientName].Put(this.ClientNameSbyte);
-                this.WriteLog("putting msg", true);
-                num2 = this.MyClient.SetByte(this.PV_MSG_IN, message);
-                this.WriteLog("putting msg len", true);
-                this.MyClient[this.PV_MSG_Len].Put(num2);
-                this.WriteLog("putting in req", true);
+                this.WriteLog("putting msg", IFLOG);
+                len = this.MyClient.SetByte(this.PV_MSG_IN, message);
+                this.WriteLog("putting msg len", IFLOG);
+                this.MyClient[this.PV_MSG_Len].Put(len);
+                this.WriteLog("putting in req", IFLOG);
                 this.MyClient[this.PV_MSG_IN_Req].Put(1);
                 this.ClientSt = 2;
             }
