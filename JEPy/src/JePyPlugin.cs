@@ -20,7 +20,7 @@ namespace JEPy
         private PythonExe MyPyExe;
         private Hashtable RemoteTable;
         private Hashtable OutputTable;
-        private Hashtable allTbale;
+        private Hashtable allTable;
         private PVAliases AllAlias;
         private string iniScript;
         private string RunScript;
@@ -41,7 +41,7 @@ namespace JEPy
         {
             RemoteTable = new Hashtable();
             OutputTable = new Hashtable();
-            allTbale = new Hashtable();
+            allTable = new Hashtable();
         }
 
         public void IniPlugIn(object iniObject, IJERecord record)
@@ -91,7 +91,7 @@ namespace JEPy
             AllAlias = PVAliases.Load(PathAlias);
             foreach (PVAlias ALiasItem in AllAlias.allPvs)
             {
-                allTbale.Add(ALiasItem.PvName, ALiasItem);
+                allTable.Add(ALiasItem.PvName, ALiasItem);
                 try
                 {
                     Console.WriteLine("alias added: " + ALiasItem.PvName + "; " + ALiasItem.Alias);
@@ -138,7 +138,7 @@ namespace JEPy
             //根据配置文件填充和读取数据
 
 
-            foreach (PVAlias pvItem in allTbale.Values)
+            foreach (PVAlias pvItem in allTable.Values)
             {
                 if (pvItem.isDevice)
                 {
@@ -188,14 +188,14 @@ namespace JEPy
             foreach (string pvstr in OutputTable.Keys)
             {
                 // Device entries are never written back, even when marked as output.
-                if (((PVAlias)allTbale[pvstr]).isDevice)
+                if (((PVAlias)allTable[pvstr]).isDevice)
                     continue;
 
                 // The value is unboxed below with an exact cast, so the script must leave exactly
                 // that type; a Python float for an INT record, or a list for an array record,
                 // throws.
-                object myValue = MyPyExe.GetVarible(((PVAlias)allTbale[pvstr]).Alias);
-                if (!((PVAlias)allTbale[pvstr]).isRmote)
+                object myValue = MyPyExe.GetVarible(((PVAlias)allTable[pvstr]).Alias);
+                if (!((PVAlias)allTable[pvstr]).isRmote)
                 {
                     // A DataClass of 0 is treated as a scalar record; any other class takes the
                     // array branch.

@@ -280,7 +280,7 @@ namespace JeSequencer
         }
         public bool CheckMe(Hashtable InputList)
         {
-            string hoho = ConditonExpr;
+            string expr = ConditonExpr;
             // Each input name becomes a variable of the scope that holds its value (a number when
             // it reads as one), so a value is never run as code.
             ScriptScope inputs = pyEng.CreateScope();
@@ -289,10 +289,10 @@ namespace JeSequencer
             {
                 string name = "_input" + n++;
                 double number;
-                hoho = System.Text.RegularExpressions.Regex.Replace(hoho, item.Key.ToString(), name);
+                expr = System.Text.RegularExpressions.Regex.Replace(expr, item.Key.ToString(), name);
                 inputs.SetVariable(name, double.TryParse(item.Value.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out number) ? (object)number : item.Value.ToString());
             }
-            if (pyEng.Execute<bool>(hoho, inputs))
+            if (pyEng.Execute<bool>(expr, inputs))
             {
                 return true;
             }

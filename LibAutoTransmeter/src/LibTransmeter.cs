@@ -206,7 +206,7 @@ namespace LibAutoTransmeter
 
         bool logging = false; //Switch off all logging 
 
-        string logPaht;
+        string logPath;
 
         //Members End
 
@@ -214,14 +214,14 @@ namespace LibAutoTransmeter
         {
             if (log == null) return;
 
-            log.appendLog(logPaht, (DateTime.Now.ToString() + "   " + content));
+            log.appendLog(logPath, (DateTime.Now.ToString() + "   " + content));
         }
 
         void doLogCreate()
         {
             if (log == null) return;
 
-            log.creatLog(logPaht);
+            log.creatLog(logPath);
         }
 
 
@@ -237,7 +237,7 @@ namespace LibAutoTransmeter
             logging = false;                    //For logging
 
             // Hour and minute are joined without padding, so 1:23 and 12:3 give the same name.
-            logPaht = AppDomain.CurrentDomain.BaseDirectory + myProp.Name + "_" + DateTime.Now.Hour.ToString() + DateTime.Now.Minute.ToString() + "_log.txt";
+            logPath = AppDomain.CurrentDomain.BaseDirectory + myProp.Name + "_" + DateTime.Now.Hour.ToString() + DateTime.Now.Minute.ToString() + "_log.txt";
 
             // Logging is always off here, so log stays null and all doLog calls return at once.
             if (logging)
