@@ -37,7 +37,7 @@ namespace JE_PlugIn_Linear
 
             // Only the exact string "DOUBLE" keeps the fraction; any other type is rounded to
             // even, so 2.5 becomes 2.
-            if (myRecord.RecordProperty.DataType=="DOUBLE") myRecord.VAL = fVal;
+            if (myRecord.RecordProperty.DataType==CommonConst.DT_DOUBLE) myRecord.VAL = fVal;
             else myRecord.VAL = Math.Round(fVal);
 
             Console.WriteLine(myRecord.pvName + " Linearized to " + myRecord.VAL);

@@ -203,7 +203,7 @@ namespace JEPy
                     {
                         switch (myServer[pvstr].RecordProperty.DataType)
                         {
-                            case "DOUBLE":
+                            case CommonConst.DT_DOUBLE:
                                 // The record being processed takes the value in VAL, and every
                                 // other record takes it in PVAL.
                                 if (myRecord.pvName == pvstr)
@@ -211,25 +211,25 @@ namespace JEPy
                                 else
                                     myServer[pvstr].PVAL = (double)myValue;
                                 break;
-                            case "INT":
+                            case CommonConst.DT_INT:
                                 if (myRecord.pvName == pvstr)
                                     myServer[pvstr].VAL = (int)myValue;
                                 else
                                     myServer[pvstr].PVAL = (int)myValue;
                                 break;
-                            case "SBYTE":
+                            case CommonConst.DT_SBYTE:
                                 if (myRecord.pvName == pvstr)
                                     myServer[pvstr].VAL = (sbyte)myValue;
                                 else
                                     myServer[pvstr].PVAL = (sbyte)myValue;
                                 break;
-                            case "INT16":
+                            case CommonConst.DT_INT16:
                                 if (myRecord.pvName == pvstr)
                                     myServer[pvstr].VAL = (Int16)myValue;
                                 else
                                     myServer[pvstr].PVAL = (Int16)myValue;
                                 break;
-                            case "INT64":
+                            case CommonConst.DT_INT64:
                                 if (myRecord.pvName == pvstr)
                                     myServer[pvstr].VAL = (Int64)myValue;
                                 else
@@ -249,31 +249,31 @@ namespace JEPy
                     {
                         switch (myServer[pvstr].RecordProperty.DataType)
                         {
-                            case "DOUBLE":
+                            case CommonConst.DT_DOUBLE:
                                 if (myRecord.pvName == pvstr)
                                     myServer[pvstr].VAL = (double[])myValue;
                                 else
                                     myServer[pvstr].PVAL = (double[])myValue;
                                 break;
-                            case "INT":
+                            case CommonConst.DT_INT:
                                 if (myRecord.pvName == pvstr)
                                     myServer[pvstr].VAL = (int[])myValue;
                                 else
                                     myServer[pvstr].PVAL = (int[])myValue;
                                 break;
-                            case "SBYTE":
+                            case CommonConst.DT_SBYTE:
                                 if (myRecord.pvName == pvstr)
                                     myServer[pvstr].VAL = (sbyte[])myValue;
                                 else
                                     myServer[pvstr].PVAL = (sbyte[])myValue;
                                 break;
-                            case "INT16":
+                            case CommonConst.DT_INT16:
                                 if (myRecord.pvName == pvstr)
                                     myServer[pvstr].VAL = (Int16[])myValue;
                                 else
                                     myServer[pvstr].PVAL = (Int16[])myValue;
                                 break;
-                            case "INT64":
+                            case CommonConst.DT_INT64:
                                 if (myRecord.pvName == pvstr)
                                     myServer[pvstr].VAL = (Int64[])myValue;
                                 else

@@ -269,7 +269,7 @@ namespace LibAutoTransmeter
             {
                 // The indexer needs PvFlag to have been added above, so the flag value must also
                 // appear in Values.
-                myJEClient[myProp.PvFlag].MonitorMask = (BridaLia.MonitorMask)(1);
+                myJEClient[myProp.PvFlag].MonitorMask = BridaLia.MonitorMask.Value;
                 myJEClient[myProp.PvFlag].MonitorChanged += new BridaLia.EpicsDelegate(FlagChanged);
 
                 Console.WriteLine(myProp.PvFlag + "  Using Monitor!!");

@@ -143,19 +143,19 @@ namespace torneRia
         {
             switch (MyProp.DataType)
             {
-                case "DOUBLE":
+                case CommonConst.DT_DOUBLE:
                     AddRecord<double>(MyProp);
                     break;
-                case "INT":
+                case CommonConst.DT_INT:
                     AddRecord<int>(MyProp);
                     break;
-                case "SBYTE":
+                case CommonConst.DT_SBYTE:
                     AddRecord<sbyte>(MyProp);
                     break;
-                case "INT16":
+                case CommonConst.DT_INT16:
                     AddRecord<Int16>(MyProp);
                     break;
-                case "INT64":
+                case CommonConst.DT_INT64:
                     AddRecord<Int64>(MyProp);
                     break;
                 default:
