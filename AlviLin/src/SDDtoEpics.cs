@@ -60,7 +60,7 @@ namespace AlviLin
             // Spliter is read from the message-based block, not register-based, despite its
             // heading above.
             Spliter = doc.DocumentElement.SelectSingleNode("/Config-IOC/message-based/Spliter").InnerText;
-            IocName = Convert.ToString(doc.DocumentElement.SelectSingleNode("/Config-IOC/register-based/IocName").InnerText);
+            IocName = doc.DocumentElement.SelectSingleNode("/Config-IOC/register-based/IocName").InnerText;
             // Queried from the document rather than the root element. With an absolute path both
             // return the same node.
             IocInterval = Convert.ToDouble(doc.SelectSingleNode("/Config-IOC/register-based/IocInterval").InnerText);
@@ -174,7 +174,7 @@ namespace AlviLin
                                 rd.Drv_path = vNode.FirstChild.InnerText;
                                 break;
                             case "Drv_name":
-                                rd.Drv_name = Convert.ToString(vNode.FirstChild.InnerText);
+                                rd.Drv_name = vNode.FirstChild.InnerText;
                                 break;
                             case "isInput":
                                 rd.isInput = Convert.ToBoolean(vNode.FirstChild.InnerText);
@@ -186,7 +186,7 @@ namespace AlviLin
                                 rd.DataClass = Convert.ToInt32(vNode.FirstChild.InnerText);
                                 break;
                             case "DataType":
-                                rd.DataType = Convert.ToString(vNode.FirstChild.InnerText);
+                                rd.DataType = vNode.FirstChild.InnerText;
                                 break;
                             case "ArrayLen":
                                 rd.ArrayLen = Convert.ToInt32(vNode.FirstChild.InnerText);
@@ -204,19 +204,19 @@ namespace AlviLin
                                 rd.LowDisplayLimit = Convert.ToDouble(vNode.FirstChild.InnerText);
                                 break;
                             case "DeviceName":
-                                rd.DeviceName = Convert.ToString(vNode.FirstChild.InnerText);
+                                rd.DeviceName = vNode.FirstChild.InnerText;
                                 break;
                             case "DeviceProperty":
-                                rd.DeviceProperty = Convert.ToString(vNode.FirstChild.InnerText);
+                                rd.DeviceProperty = vNode.FirstChild.InnerText;
                                 break;
                             case "DeviceDtatType":
-                                rd.DeviceDtatType = Convert.ToString(vNode.FirstChild.InnerText);
+                                rd.DeviceDtatType = vNode.FirstChild.InnerText;
 
                                 break;
                             case "PlugIns":
                                 // Split keeps empty entries. For example "a;;b" gives three items:
                                 // "a", "", "b".
-                                rd.PlugIns = Convert.ToString(vNode.FirstChild.InnerText).Split(';');
+                                rd.PlugIns = vNode.FirstChild.InnerText.Split(';');
                                 break;
                             // Unknown elements are ignored, and PvName itself falls here because
                             // it was already taken from the match.
@@ -286,7 +286,7 @@ namespace AlviLin
                     switch(vNode.Name)
                     {
                         case "PvName":
-                            msgP.pvName = Convert.ToString(vNode.FirstChild.InnerText);
+                            msgP.pvName = vNode.FirstChild.InnerText;
                             break;
                         case "isByte":
                             msgP.isByte = Convert.ToBoolean(vNode.FirstChild.InnerText);
@@ -309,13 +309,13 @@ namespace AlviLin
                             msgP.VAL = vNode.FirstChild.InnerText;
                             break;
                         case "DeviceName":
-                            msgP.DeviceName = Convert.ToString(vNode.FirstChild.InnerText);
+                            msgP.DeviceName = vNode.FirstChild.InnerText;
                             break;
                         case "DeviceProperty":
-                            msgP.DeviceProperty = Convert.ToString(vNode.FirstChild.InnerText);
+                            msgP.DeviceProperty = vNode.FirstChild.InnerText;
                             break;
                         case "DeviceDtatType":
-                            msgP.DeviceDtatType = Convert.ToString(vNode.FirstChild.InnerText);
+                            msgP.DeviceDtatType = vNode.FirstChild.InnerText;
                             break;
                     }
                 }

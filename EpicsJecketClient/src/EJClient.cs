@@ -375,7 +375,7 @@ namespace EpicsJecketClient
                 // or a reply.
                 try
                 {
-                    StreamWriter writer = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory.ToString() + "log.txt", true);
+                    StreamWriter writer = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + "log.txt", true);
                     writer.WriteLine(log);
                     writer.Close();
                 }

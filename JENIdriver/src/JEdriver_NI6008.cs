@@ -86,7 +86,7 @@ namespace JE_NI_driver
             /*
              * read config file
              */
-            string Path = System.AppDomain.CurrentDomain.BaseDirectory.ToString();
+            string Path = System.AppDomain.CurrentDomain.BaseDirectory;
             using XmlReader XMLreader = XmlReader.Create(Path + "HardProp.xml");
             string[] HWproperty = new string[4];
             string[] channalproperty = new string[4];

@@ -27,7 +27,7 @@ namespace JEPlugIn_SaveLoader
             string[] regBuf = System.Text.RegularExpressions.Regex.Split(strBuf, ";", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             int MyPos = Array.IndexOf(regBuf, MyName) + 1;
 
-            fileName = System.AppDomain.CurrentDomain.BaseDirectory.ToString() + "SaveLoader\\" + regBuf[MyPos];
+            fileName = System.AppDomain.CurrentDomain.BaseDirectory + "SaveLoader\\" + regBuf[MyPos];
             isXmlSerialize = System.Convert.ToBoolean(regBuf[MyPos + 1]);
 
             isFirstTime = true;

@@ -55,9 +55,9 @@ namespace JEPy
             // are read from the start of the string.
             int MyIniIndex = Array.IndexOf(StrTemp, MYNAME) + 1; //当前插件，插件参数的起始位置
             isComplex = Convert.ToBoolean(StrTemp[MyIniIndex]);
-            iniScript = AppDomain.CurrentDomain.BaseDirectory.ToString() + "JePy//" + StrTemp[MyIniIndex + 1];
-            RunScript = AppDomain.CurrentDomain.BaseDirectory.ToString() + "JePy//" + StrTemp[MyIniIndex + 2];
-            PathAlias = AppDomain.CurrentDomain.BaseDirectory.ToString() + "JePy//" + StrTemp[MyIniIndex + 3];
+            iniScript = AppDomain.CurrentDomain.BaseDirectory + "JePy//" + StrTemp[MyIniIndex + 1];
+            RunScript = AppDomain.CurrentDomain.BaseDirectory + "JePy//" + StrTemp[MyIniIndex + 2];
+            PathAlias = AppDomain.CurrentDomain.BaseDirectory + "JePy//" + StrTemp[MyIniIndex + 3];
 
             //初始化python解释器
             MyPyExe = new PythonExe();

@@ -24,7 +24,7 @@ namespace JeSequencer
             string[] mySeg = System.Text.RegularExpressions.Regex.Split(myIniString, ";", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             int fileSegOfIni = Array.IndexOf(mySeg, "JsmPlugIn") + 1;
             string jsmFileName = mySeg[fileSegOfIni];
-            string fileNameAndPath = AppDomain.CurrentDomain.BaseDirectory.ToString() + @"Jsm//" + jsmFileName;
+            string fileNameAndPath = AppDomain.CurrentDomain.BaseDirectory + @"Jsm//" + jsmFileName;
             Sm = StateMachine.OpenFromFile(fileNameAndPath);
             if (mySeg[fileSegOfIni+1] == "NoMonitor")
             {
@@ -100,7 +100,7 @@ namespace JeSequencer
                 {
                     try
                     {
-                        Sm.InputList[key.ToString()] = ((Object)myClient.RecordVAL[key.ToString()]).ToString();
+                        Sm.InputList[key.ToString()] = myClient.RecordVAL[key.ToString()].ToString();
                     }
                     catch
                     {

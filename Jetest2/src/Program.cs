@@ -11,7 +11,7 @@ namespace Jetest2
         {
             // Drivers are loaded from the "drv" folder beside the executable, so the folder must
             // ship with the build output.
-            string path = AppDomain.CurrentDomain.BaseDirectory.ToString()+@"drv\";
+            string path = AppDomain.CurrentDomain.BaseDirectory+@"drv\";
             JEpicsServer server = new JEpicsServer("TEST:PCCOUNT", -1);
             // Drivers load before any record is added, because each record names its driver by
             // Drv_name.

@@ -557,11 +557,9 @@ namespace LanviTix
 
                         string Cmdflag = TemCmd.Value.ToString();
 
-                        int tem = 0;
-
                         // The flag is reset before the command runs. That reset fires the monitor
                         // again, and the "0" value is ignored by the check below.
-                        JEClientCmd.RecordVAL[PREFIX_CMDFLAG_PV + MyName] = tem;
+                        JEClientCmd.RecordVAL[PREFIX_CMDFLAG_PV + MyName] = 0;
 
                         // Only the flag value "1" triggers a command.
                         if (Cmdflag == "1")
@@ -629,10 +627,7 @@ namespace LanviTix
                         if (!HasEpicsJacket)
                                 return -2;
 
-                        Byte[] tem = MSG;
-                        int res = myEjClient.Msg_send(tem);
-
-                        return res;
+                        return myEjClient.Msg_send(MSG);
                 }
 
                 /// <summary>
@@ -646,9 +641,7 @@ namespace LanviTix
                         if (!HasEpicsJacket)
                                 return -2;
 
-                        int res = myEjClient.Msg_send(MSG);
-
-                        return res;
+                        return myEjClient.Msg_send(MSG);
                 }
 
                 #endregion

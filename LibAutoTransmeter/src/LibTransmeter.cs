@@ -86,9 +86,7 @@ namespace LibAutoTransmeter
 
             noRegex = false;
             PvDisable = "null";
-            noMonitor = false;             //
             noStop = false;
-            noRegex = false;
             revision = 1;
 
             commands = null;        // will only be used when revision ==2
@@ -299,7 +297,7 @@ namespace LibAutoTransmeter
             {
                 tFlagLastVal = myJEClient.RecordVAL[myProp.PvFlag].ToString();  // read the Flag PV for using next time
 
-                Console.WriteLine("LastFlag: " + tFlagLastVal.ToString());
+                Console.WriteLine("LastFlag: " + tFlagLastVal);
             }
             catch
             {
@@ -331,7 +329,7 @@ namespace LibAutoTransmeter
 
                         if (OnFlagChange != null)
                         {
-                            OnFlagChange((object)tFlagNewVal);
+                            OnFlagChange(tFlagNewVal);
                         }
                     }
                     catch
@@ -401,7 +399,7 @@ namespace LibAutoTransmeter
                 if (OnFlagChange != null)
                 {
                     doLog("Event Trigered");
-                    OnFlagChange((object)tFlagNewVal);
+                    OnFlagChange(tFlagNewVal);
                     doLog("Event Done ");
                 }
             }
@@ -433,7 +431,7 @@ namespace LibAutoTransmeter
             if (OnFlagChange != null)
             {
                 doLog("Event Trigered");
-                OnFlagChange((object)newValue);
+                OnFlagChange(newValue);
                 doLog("Event Done ");
             }
         }

@@ -48,9 +48,7 @@ namespace MdsplusDriver
         {
             try
             {
-                int shot;
-                shot = Convert.ToInt32(strShot);
-                return shot;
+                return Convert.ToInt32(strShot);
             }
             catch
             {
@@ -58,8 +56,7 @@ namespace MdsplusDriver
                 try
                 {
                     client.AddChannel(strShot);
-                    int shot = Convert.ToInt32(client.RecordVAL[strShot].ToString());
-                    return shot;
+                    return Convert.ToInt32(client.RecordVAL[strShot].ToString());
                 }
                 finally
                 {
@@ -91,21 +88,17 @@ namespace MdsplusDriver
                 // retried as Int64, so a failed double save is written a second time.
                 try
                 {
-                    double val_dou;
-                    val_dou = Convert.ToDouble(value);
-                    MdsSaveLoad.MdsSaveLoad.MdsSave(val_dou, tree, node, hostname, getShot(strshot));
+                    MdsSaveLoad.MdsSaveLoad.MdsSave(Convert.ToDouble(value), tree, node, hostname, getShot(strshot));
                 }
                 catch
                 {
-                    Int64 val_i;
-                    val_i = Convert.ToInt64(value);
-                    MdsSaveLoad.MdsSaveLoad.MdsSave(val_i, tree, node, hostname, getShot(strshot));
+                    MdsSaveLoad.MdsSaveLoad.MdsSave(Convert.ToInt64(value), tree, node, hostname, getShot(strshot));
                 }
             }
             else//signals
             {
                 // A value that is not a double[] throws InvalidCastException here.
-                double[] val_dou_sig = (double[])value; ;
+                double[] val_dou_sig = (double[])value;
 
                 MdsSaveLoad.MdsSaveLoad.MdsSave(val_dou_sig, tree, node, hostname, getShot(strshot));
 

@@ -26,7 +26,7 @@ namespace jec_test_monitor
                 Console.WriteLine(String.Join(",", c1.Get<sbyte[]>(12)));
                
                 // Blocks until Enter; each pass prints one fresh read of every channel.
-                string sa = Console.ReadLine();                
+                Console.ReadLine();                
             }
         }
         static void monitor(BridaLia.EpicsChannel sender, object newValue)

@@ -65,14 +65,12 @@ namespace torneRia
         {
             get
             {
-                T Val = ParentRemoteServer.getRecord<T>(MyPvName);
-                return Val;
+                return ParentRemoteServer.getRecord<T>(MyPvName);
             }
 
             set
             {
-                T Val = (T)value;
-                ParentRemoteServer.setRecord<T>(MyPvName, Val);
+                ParentRemoteServer.setRecord<T>(MyPvName, (T)value);
             }
         }
 

@@ -50,8 +50,6 @@ namespace torneRia
             // than a local one.
             myRemoteserver = new EpicsServer_Remoting();
             JERecordList = new Hashtable();
-
-            JERecordList = new Hashtable();
             Drivers = new Hashtable();
 
             PlugIns = new Hashtable();
