@@ -29,7 +29,7 @@ namespace AlviLin
         public string IocName = null;
 
         private System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
-        private string p = "";
+        private string docPath = "";
 
 
         /// <summary>
@@ -43,7 +43,7 @@ namespace AlviLin
             // loading.
             doc.XmlResolver = null;
             doc.Load(path);
-            p = path;
+            docPath = path;
 
             servername = doc.DocumentElement.SelectSingleNode("/Config-IOC/message-based/servername").InnerText;
             isByte = Convert.ToBoolean(doc.DocumentElement.SelectSingleNode("/Config-IOC/message-based/isByte").InnerText);
@@ -67,7 +67,7 @@ namespace AlviLin
         }
         ~SDDtoEpics()
         {
-            doc.Save(p);
+            doc.Save(docPath);
         }
 
 		/// <summary>

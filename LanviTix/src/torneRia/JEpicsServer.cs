@@ -179,15 +179,15 @@ namespace torneRia
                 }
                 // GetTypes throws if a type in the file cannot be loaded, which aborts the whole
                 // scan.
-                Assembly path = Assembly.LoadFile(dll);
-                Type[] types = path.GetTypes();
+                Assembly dllAssembly = Assembly.LoadFile(dll);
+                Type[] types = dllAssembly.GetTypes();
 
                 foreach (Type type in types)
                 {
                     if (IsPlugIn(type))
                     {
-                        IJEPlugIn tmp = (IJEPlugIn)path.CreateInstance(type.FullName);
-                        PlugIns.Add(tmp.PlugInName, path);
+                        IJEPlugIn tmp = (IJEPlugIn)dllAssembly.CreateInstance(type.FullName);
+                        PlugIns.Add(tmp.PlugInName, dllAssembly);
                         PlugInType.Add(tmp.PlugInName, type.FullName);
                         Console.WriteLine("PlugIn: " + tmp.PlugInName);
                         Count++;
@@ -204,9 +204,9 @@ namespace torneRia
         /// Matches by interface full name rather than type identity, so a copy of the interface
         /// assembly loaded from elsewhere still matches.
         /// </summary>
-        protected static bool IsPlugIn(Type TPligIn)
+        protected static bool IsPlugIn(Type TPlugIn)
         {
-            Type[] interfaces = TPligIn.GetInterfaces();
+            Type[] interfaces = TPlugIn.GetInterfaces();
             foreach (Type typ in interfaces)
             {
                 if (typ.FullName == "LanviTix.IJEPlugIn")
@@ -233,14 +233,14 @@ namespace torneRia
                 {
                     continue;
                 }
-                Assembly path = Assembly.LoadFile(dll);
-                Type[] types = path.GetTypes();
+                Assembly dllAssembly = Assembly.LoadFile(dll);
+                Type[] types = dllAssembly.GetTypes();
 
                 foreach (Type type in types)
                 {
                     if (IsDriver(type))
                     {
-                        IJEDriver tmp = (IJEDriver)path.CreateInstance(type.FullName);
+                        IJEDriver tmp = (IJEDriver)dllAssembly.CreateInstance(type.FullName);
                         Drivers.Add(tmp.DriverName, tmp);
                         Console.WriteLine("Driver: "+tmp.DriverName);
                         Count++;
