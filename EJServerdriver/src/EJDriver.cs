@@ -134,20 +134,16 @@ public class EJDriver
     {
         var tmpmsg = new byte[1024];
         for (;;)
-            try
-            {
-                var messageString = Console.ReadLine();
-                // The console's input has ended: no line will come any more.
-                if (messageString == null)
-                    return;
-                var enc = Encoding.ASCII;
-                tmpmsg = enc.GetBytes(messageString); // store string bytes
-                // Dispatching asynchronously keeps the loop reading the console while the server
-                // callback runs, so callbacks for consecutive lines may overlap.
-                MsgArrived.BeginInvoke(tmpmsg, null, null);
-            }
-            finally
-            {
-            }
+        {
+            var messageString = Console.ReadLine();
+            // The console's input has ended: no line will come any more.
+            if (messageString == null)
+                return;
+            var enc = Encoding.ASCII;
+            tmpmsg = enc.GetBytes(messageString); // store string bytes
+            // Dispatching asynchronously keeps the loop reading the console while the server
+            // callback runs, so callbacks for consecutive lines may overlap.
+            MsgArrived.BeginInvoke(tmpmsg, null, null);
+        }
     }
 }
