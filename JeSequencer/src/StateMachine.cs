@@ -237,32 +237,7 @@ namespace JeSequencer
         public string Name;
 
         public delegate void ChangeStateHandler();
-        private ChangeStateHandler stateChangeHandlers;
-        public event ChangeStateHandler OnStateChange
-        {
-            add
-            {
-                ChangeStateHandler newHandlerList, oldHandlerList;
-
-                do
-                {
-                    oldHandlerList = stateChangeHandlers;
-                    newHandlerList = (ChangeStateHandler)Delegate.Combine(oldHandlerList, value);
-                }
-                while (System.Threading.Interlocked.CompareExchange<ChangeStateHandler>(ref stateChangeHandlers, newHandlerList, oldHandlerList) != oldHandlerList);
-            }
-            remove
-            {
-                ChangeStateHandler newHandlerList, oldHandlerList;
-
-                do
-                {
-                    oldHandlerList = stateChangeHandlers;
-                    newHandlerList = (ChangeStateHandler)Delegate.Remove(oldHandlerList, value);
-                }
-                while (System.Threading.Interlocked.CompareExchange<ChangeStateHandler>(ref stateChangeHandlers, newHandlerList, oldHandlerList) != oldHandlerList);
-            }
-        }
+        public event ChangeStateHandler OnStateChange;
         public string ConditonExpr;
         public int NextState;
         public Condition(string expr, int ns, string myName)
@@ -301,8 +276,8 @@ namespace JeSequencer
 
         public void DoChangeAction()
         {
-            if (stateChangeHandlers != null)
-                stateChangeHandlers();
+            if (OnStateChange != null)
+                OnStateChange();
         }
         public void Recover()
         {
